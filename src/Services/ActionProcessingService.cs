@@ -91,9 +91,10 @@ namespace Melvolin.Core.Api.Services
 
 
         /// <summary>
-        /// Keeps one stored aggregate per property up to date. With no stored row for the record's
-        /// scope it computes the value from scratch and inserts it; otherwise it either recomputes
-        /// (ForceRefresh) or adds the record's property value to the stored total.
+        /// Keeps one stored aggregate per property up to date. With no stored row for this property
+        /// in the record's scope it computes the value from scratch and inserts it; otherwise it
+        /// either recomputes (ForceRefresh, or any function but SUM) or adds the record's property
+        /// value to the stored total.
         /// </summary>
         private async Task CalculatedField<TEntity>(TEntity model, ActionCommon action, SqlAggregateModel aggModel)
                where TEntity : class, IMassTransitRoute
@@ -113,7 +114,7 @@ namespace Melvolin.Core.Api.Services
             string queryData = $@"select * from ""{tableData}"" {GetWhereClause(model)}";
             List<AggregatedData> dataSource = await this.sqlService.QueryAsync<AggregatedData>(queryData, GetParameters(model, aggModel));
 
-            if (dataSource == null || !dataSource.Any())
+            if (dataSource == null || !dataSource.Any(f => f.PropertyName == aggModel.Parameter.Name))
             {
 
                 string query = $@"select {aggModel.Parameter.ToAggregatedMethod(aggModel.Function)} from ""{tableName}"" 
@@ -141,7 +142,7 @@ namespace Melvolin.Core.Api.Services
                     ProposerConsentId = navigation.ProposerConsentId,
                     ProposerId = navigation.ProposerId,
                     PropertyName = aggModel.Parameter.Name,
-                    EntityName = typeof(TEntity).AssemblyQualifiedNameWithNoVersion(),
+                    EntityName = model.GetType().AssemblyQualifiedNameWithNoVersion(),
                     PropertyType = aggModel.Parameter.Type,
                     AggregationFunction = aggModel.Function,
                     AggregatedValue = result.Value
@@ -154,7 +155,8 @@ namespace Melvolin.Core.Api.Services
             // Several stored rows may match the scope; only the one for this property is updated.
             var aggregatedData = dataSource.FirstOrDefault(f => f.PropertyName == aggModel.Parameter.Name);
 
-            if (action.ForceRefresh ?? false)
+            // Only SUM can take the record's value incrementally; other functions recompute.
+            if ((action.ForceRefresh ?? false) || !aggModel.Function.Equals("SUM", StringComparison.OrdinalIgnoreCase))
             {
                 string query = $@"select {aggModel.Parameter.ToAggregatedMethod(aggModel.Function)} from ""{tableName}"" 
                                 {aggModel.FilterList.ToWhereClause()}";
@@ -166,8 +168,8 @@ namespace Melvolin.Core.Api.Services
             }
             else if (aggregatedData != null)
             {
-                // Incremental update simply adds the record's value, e.g. stored 120 plus a record
-                // value of 30 gives 150. This matches SUM but not functions such as AVG or MAX.
+                // Incremental SUM adds the record's value, e.g. stored 120 plus a record value of
+                // 30 gives 150.
                 decimal value = model.GetPropertyValue(aggModel.Parameter.Name).ToString().ConvertToDecimal();
                 aggregatedData.AggregatedValue += value;
             }

@@ -1,0 +1,12 @@
+#nullable disable
+namespace Melvolin.Core.Common.Enums;
+
+public enum RelationalOperator
+{
+    Equal
+}
+
+public enum LogicalOperator
+{
+    And
+}

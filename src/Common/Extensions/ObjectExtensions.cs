@@ -1,0 +1,75 @@
+#nullable disable
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+using System.Reflection;
+
+namespace Melvolin.Core.Common.Extensions;
+
+public static class ObjectExtensions
+{
+    /// <summary>
+    /// JSON of the object, null for null. Unless isdeep is set, only simple values (numbers, text,
+    /// ids, dates, enums) are written and nested objects and collections are left out.
+    /// </summary>
+    public static string Serialize(this object obj, bool isdeep = false) =>
+        Serialize(obj, isdeep, ReferenceLoopHandling.Error);
+
+    public static Task<string> SerializeAsync(this object obj, bool isdeep = false, ReferenceLoopHandling referenceLoopHandling = ReferenceLoopHandling.Error) =>
+        Task.FromResult(Serialize(obj, isdeep, referenceLoopHandling));
+
+    private static string Serialize(object obj, bool isdeep, ReferenceLoopHandling referenceLoopHandling)
+    {
+        if (obj == null) return null;
+        return JsonConvert.SerializeObject(obj, new JsonSerializerSettings
+        {
+            ReferenceLoopHandling = referenceLoopHandling,
+            ContractResolver = isdeep ? new DefaultContractResolver() : new ShallowContractResolver()
+        });
+    }
+
+    private class ShallowContractResolver : DefaultContractResolver
+    {
+        protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
+        {
+            var property = base.CreateProperty(member, memberSerialization);
+            if (!IsSimple(property.PropertyType)) property.ShouldSerialize = _ => false;
+            return property;
+        }
+
+        private static bool IsSimple(Type type)
+        {
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(Guid) ||
+                   type == typeof(DateTime) || type == typeof(DateTimeOffset) || type == typeof(TimeSpan);
+        }
+    }
+
+    public static T CopyProperties<T>(this object source) where T : new()
+    {
+        var target = new T();
+        source.CopyProperties(target);
+        return target;
+    }
+
+    /// <summary>
+    /// Copies each readable property of the source onto the writable destination property of the
+    /// same name whose type accepts it.
+    /// </summary>
+    public static void CopyProperties(this object source, object destination) =>
+        source.CopySelectedProperties(destination, null);
+
+    private static void CopySelectedProperties(this object source, object destination, IEnumerable<string> properties)
+    {
+        if (source == null || destination == null) return;
+        foreach (var from in source.GetType().GetProperties().Where(p => p.CanRead && p.GetIndexParameters().Length == 0))
+        {
+            if (properties != null && !properties.Contains(from.Name)) continue;
+            var to = destination.GetType().GetProperty(from.Name);
+            if (to == null || !to.CanWrite || !to.PropertyType.IsAssignableFrom(from.PropertyType)) continue;
+            to.SetValue(destination, from.GetValue(source));
+        }
+    }
+
+    public static object GetPropertyValue(this object obj, string propertyName) =>
+        obj?.GetType().GetProperty(propertyName)?.GetValue(obj);
+}

@@ -1,0 +1,120 @@
+using Melvolin.Core.Api.Services;
+using Melvolin.Core.Api.Services.Schedule;
+using Melvolin.Core.Api.Services.Schedule.Jobs;
+using Melvolin.Core.Business.DataAccess;
+using Melvolin.Core.Business.Services;
+using Melvolin.Core.Business.Services.Interfaces;
+using Melvolin.Core.Component.Jobs;
+using Melvolin.Core.Domain.Interfaces;
+using Melvolin.Core.Domain.Services;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Quartz;
+using Quartz.Spi;
+
+namespace Melvolin.Core.Api.Tests;
+
+/// <summary>
+/// The caller's part: a service's own record type and its context deriving from BaseDbContext.
+/// </summary>
+public class TestRecord : IMassTransitRoute, INavigationAccessPath
+{
+    public Guid Id { get; set; }
+    public int ConsentKey { get; set; }
+    public string Name { get; set; }
+    public decimal Value { get; set; }
+    public decimal Weight { get; set; }
+    public Guid? EventId { get; set; }
+    public Guid? ActivityId { get; set; }
+    public Guid? ActionId { get; set; }
+    public Guid? TransactionConsentId { get; set; }
+    public Guid? TransactionId { get; set; }
+    public Guid? ObjectConsentId { get; set; }
+    public Guid? ObjectId { get; set; }
+    public Guid? ProposerConsentId { get; set; }
+    public Guid? ProposerId { get; set; }
+}
+
+public class TestDbContext(DbContextOptions<TestDbContext> options) : BaseDbContext(options)
+{
+    public DbSet<TestRecord> Records { get; set; }
+}
+
+record ProjectMetadata(string Name, string QuartzDbName) : IProjectMetadata;
+
+/// <summary>
+/// One host for all tests, on the local PostgreSQL (scripts/postgres.sh), wired as CoreStartup wires a service.
+/// </summary>
+public class ServiceFixture : IAsyncLifetime
+{
+    public IHost Host { get; private set; }
+    public IServiceProvider Services => Host.Services;
+
+    static string Setting(string name, string fallback) => Environment.GetEnvironmentVariable(name) ?? fallback;
+
+    static string ConnectionString(string database) =>
+        $"Host={Setting("POSTGRES_HOST", "127.0.0.1")};Port={Setting("POSTGRES_PORT", "5432")};Database={database};" +
+        $"Username={Setting("PG_MICROSERVICE_DB_USER", "melvolin")};Password={Setting("PG_MICROSERVICE_DB_PASS", "melvolin")}";
+
+    public async Task InitializeAsync()
+    {
+        Host = new HostBuilder().ConfigureServices(services =>
+        {
+            services.AddLogging();
+            services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
+            services.AddDbContext<TestDbContext>(o => o.UseNpgsql(ConnectionString("melvolin_tests"), x => x.UseNetTopologySuite()));
+            services.AddScoped<BaseDbContext>(f => f.GetRequiredService<TestDbContext>());
+            services.AddSingleton<IProjectMetadata>(new ProjectMetadata("Melvolin.Tests", "quartz"));
+            services.AddSingleton<IRawSqlService, PostgresRawSqlService>();
+            services.AddTransient(typeof(IRepository), typeof(EfRepository));
+            services.AddTransient<BackgroundTaskService>();
+            services.AddTransient<IBackgroundTaskService, BackgroundTaskService>(f => f.GetService<BackgroundTaskService>());
+            services.AddTransient<IActionProcessingService, ActionProcessingService>();
+            services.AddTransient<IBackgroundJobService, QuartzBackgroundJobService>();
+            services.AddTransient<ActionProcessingJob>();
+            services.AddSingleton<IJobFactory, GenericJobFactory>();
+            services.AddQuartz(q =>
+            {
+                q.SchedulerName = "Melvolin.Tests";
+                q.SchedulerId = "AUTO";
+                q.Properties.Add("quartz.serializer.type", "newtonsoft");
+                q.UseJobFactory<GenericJobFactory>();
+                q.UsePersistentStore(s =>
+                {
+                    s.UseProperties = true;
+                    s.PerformSchemaValidation = true;
+                    s.UsePostgres(ConnectionString(Setting("PG_QUARTZ_DB_NAME", "quartz")) + ";Enlist=false");
+                    s.UseClustering();
+                });
+            });
+            services.AddQuartzHostedService();
+        }).Build();
+
+        await using (var scope = Services.CreateAsyncScope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<TestDbContext>();
+            await context.Database.EnsureDeletedAsync();
+            await context.Database.EnsureCreatedAsync();
+        }
+        await (await Services.GetRequiredService<ISchedulerFactory>().GetScheduler()).Clear();
+        await Host.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Host.StopAsync();
+        Host.Dispose();
+    }
+
+    public static async Task<bool> WaitFor(Func<Task<bool>> condition, int seconds = 30)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; await Task.Delay(200))
+            if (await condition()) return true;
+        return false;
+    }
+}
+
+[CollectionDefinition("service")]
+public class ServiceCollection : ICollectionFixture<ServiceFixture>;
