@@ -64,7 +64,7 @@ public class ServiceFixture : IAsyncLifetime
         {
             services.AddLogging();
             services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
-            services.AddDbContext<TestDbContext>(o => o.UseNpgsql(ConnectionString("melvolin_tests"), x => x.UseNetTopologySuite()));
+            services.AddDbContext<TestDbContext>(o => o.UseNpgsql(ConnectionString(Setting("PG_MICROSERVICE_DB_NAME", "melvolin") + "_tests"), x => x.UseNetTopologySuite()));
             services.AddScoped<BaseDbContext>(f => f.GetRequiredService<TestDbContext>());
             services.AddSingleton<IProjectMetadata>(new ProjectMetadata("Melvolin.Tests", "quartz"));
             services.AddSingleton<IRawSqlService, PostgresRawSqlService>();
