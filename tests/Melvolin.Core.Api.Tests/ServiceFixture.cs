@@ -63,6 +63,7 @@ public class ServiceFixture : IAsyncLifetime
         Host = new HostBuilder().ConfigureServices(services =>
         {
             services.AddLogging();
+            services.AddHttpClient();
             services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
             services.AddDbContext<TestDbContext>(o => o.UseNpgsql(ConnectionString(Setting("PG_MICROSERVICE_DB_NAME", "melvolin") + "_tests"), x => x.UseNetTopologySuite()));
             services.AddScoped<BaseDbContext>(f => f.GetRequiredService<TestDbContext>());

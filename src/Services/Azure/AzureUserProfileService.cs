@@ -31,7 +31,7 @@ public class AzureUserProfileService : IUserProfileService
 
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
 
-        var url = "https://graph.microsoft.com/v1.0/me";
+        var url = (Environment.GetEnvironmentVariable("MICROSOFT_GRAPH_BASE_URL") ?? "https://graph.microsoft.com") + "/v1.0/me";
         var response = await client.GetAsync(url);
 
         if (response.IsSuccessStatusCode)

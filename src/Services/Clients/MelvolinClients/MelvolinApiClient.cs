@@ -25,9 +25,7 @@ namespace Melvolin.Core.Api.Services.Clients.MelvolinClients
 
         public async Task<TViewModel> GetAsync<TViewModel>(OdataModel model)
         {
-            // Only single-item reads add "/api/" to the path; GetAllAsync and PostAsync append the
-            // query directly after the base URL.
-            string url = GetBaseUrl() + "/api/" + model.ToQueryString();
+            string url = GetBaseUrl() + "/" + model.ToQueryString();
             var result = await _client.GetFromJsonAsync<List<TViewModel>>(url);
             // The endpoint must return a JSON array; the first element is returned, or the default
             // value when the array is empty.

@@ -15,15 +15,14 @@ namespace Melvolin.Core.Api.Services.Clients.MelvolinClients
         private IHttpClientFactory _clientFactory;
         private IServiceProvider _serviceProvider; 
         /// <summary>
-        /// Plain Dictionary with no locking; concurrent first requests for the same project can
-        /// make Add throw on a duplicate key.
+        /// Concurrent first requests for the same project both read it; the first one stored stays.
         /// </summary>
-        private readonly Dictionary<string, MelvolinProjectInformation> _projectCache;
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, MelvolinProjectInformation> _projectCache;
         public MelvolinApiClientFactory(IHttpClientFactory clientFactory, IServiceProvider serviceProvider )
         {
             _clientFactory = clientFactory;
             _serviceProvider = serviceProvider; 
-            _projectCache = new Dictionary<string, MelvolinProjectInformation>();
+            _projectCache = new System.Collections.Concurrent.ConcurrentDictionary<string, MelvolinProjectInformation>();
         }
 
         public async Task<IMelvolinApiClient> GetMelvolinClient(string projectName)
@@ -45,7 +44,7 @@ namespace Melvolin.Core.Api.Services.Clients.MelvolinClients
                         // database query.
                         throw new Exception($"Project {projectName} is not found in the database. Please add project information in MelvolinProjectInformation table");
                     }
-                    _projectCache.Add(projectName, projectInformation); 
+                    _projectCache.TryAdd(projectName, projectInformation); 
                 }
             }
 
