@@ -9,7 +9,7 @@ namespace Melvolin.Core.Business.DataAccess;
 /// <summary>
 /// The tables every service shares; a service's own context derives from it and adds its sets.
 /// </summary>
-public abstract class BaseDbContext(DbContextOptions options) : DbContext(options)
+public abstract class BaseDbContext(DbContextOptions options) : DbContext(options), IDbContext, IDbSyncContext
 {
     public static string AuditConnectionString { get; private set; }
 

@@ -1,0 +1,6 @@
+#nullable disable
+namespace Melvolin.Core.Business.Mapping;
+
+public class ConnectionMapping<T>
+{
+}

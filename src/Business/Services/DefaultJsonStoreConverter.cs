@@ -1,0 +1,8 @@
+#nullable disable
+using Melvolin.Core.Domain.Interfaces.Serialization;
+
+namespace Melvolin.Core.Business.Services;
+
+public class DefaultJsonStoreConverter : IJsonStoreConverter
+{
+}

@@ -1,0 +1,10 @@
+#nullable disable
+namespace Melvolin.Core.Business.Services.Interfaces;
+
+public interface ISmsService
+{
+}
+
+public interface IEmailService
+{
+}

@@ -1,0 +1,6 @@
+#nullable disable
+namespace Melvolin.Core.Component.Jobs;
+
+public class ActivityJob
+{
+}

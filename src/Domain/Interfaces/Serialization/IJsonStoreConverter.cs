@@ -1,0 +1,6 @@
+#nullable disable
+namespace Melvolin.Core.Domain.Interfaces.Serialization;
+
+public interface IJsonStoreConverter
+{
+}

@@ -1,0 +1,6 @@
+#nullable disable
+namespace Melvolin.Core.Domain.Services.Google;
+
+public interface IGoogleCloudFactory
+{
+}

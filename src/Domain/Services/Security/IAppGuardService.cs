@@ -1,0 +1,6 @@
+#nullable disable
+namespace Melvolin.Core.Domain.Services.Security;
+
+public interface IAppGuardService
+{
+}
