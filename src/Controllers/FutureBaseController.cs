@@ -44,6 +44,7 @@ namespace Melvolin.Core.Api.Controllers
         private IRequestClient<FutureModel> futureClient;
 
         protected MessageStatus Msg { get; set; }
+        protected FutureBaseController(IRepository<TEntity> repository, ILogger<TEntity> logger, AutoMapper.IMapper mapper, IProjectMetadata metadata, IPublishEndpoint publish, IHttpClientFactory http, IServiceProvider provider) : base(repository, logger, mapper, metadata, publish, http, provider) { }
        
         [HttpPost("sm")]
         public virtual async Task<IActionResult> SubModel([FromBody] List<Model> models)

@@ -58,7 +58,10 @@ public static class ObjectExtensions
     public static void CopyProperties(this object source, object destination) =>
         source.CopySelectedProperties(destination, null);
 
-    private static void CopySelectedProperties(this object source, object destination, IEnumerable<string> properties)
+    /// <summary>
+    /// CopyProperties for the named properties only (all of them when properties is null).
+    /// </summary>
+    public static void CopySelectedProperties(this object source, object destination, IEnumerable<string> properties)
     {
         if (source == null || destination == null) return;
         foreach (var from in source.GetType().GetProperties().Where(p => p.CanRead && p.GetIndexParameters().Length == 0))
@@ -72,4 +75,11 @@ public static class ObjectExtensions
 
     public static object GetPropertyValue(this object obj, string propertyName) =>
         obj?.GetType().GetProperty(propertyName)?.GetValue(obj);
+
+    /// <summary>
+    /// Each readable property of the object by name with its value.
+    /// </summary>
+    public static Dictionary<string, object> ToDictionary(this object obj) =>
+        obj.GetType().GetProperties().Where(p => p.CanRead && p.GetIndexParameters().Length == 0)
+            .ToDictionary(p => p.Name, p => p.GetValue(obj));
 }

@@ -26,4 +26,15 @@ public static class StringExtensions
 
     public static decimal ConvertToDecimal(this string value) =>
         decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var result) ? result : 0;
+
+    public static Guid ConvertToGuid(this string value) => Guid.TryParse(value, out var result) ? result : Guid.Empty;
+
+    public static int ConvertToInt(this string value) =>
+        int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) ? result : 0;
+
+    /// <summary>
+    /// The text with its first letter in lower case ("ConsentKey" gives "consentKey").
+    /// </summary>
+    public static string ToCamelCase(this string value) =>
+        string.IsNullOrEmpty(value) ? value : char.ToLowerInvariant(value[0]) + value[1..];
 }

@@ -49,3 +49,29 @@ public interface IActionProcessingService
 {
     Task Execute<TEntity>(TEntity model) where TEntity : class, IMassTransitRoute;
 }
+
+public interface ITransitRoute : IMassTransitRoute
+{
+    Guid? CorrelationId { get; }
+    Guid? TrackingNumber { get; }
+}
+
+public interface IApprobationBase
+{
+    bool? IsRequisite { get; }
+}
+
+public interface ISyncWithConsent
+{
+    bool IsBroadcast { get; }
+}
+
+public interface IDataSynchronization : ISyncWithConsent
+{
+}
+
+public interface ITimeDuration
+{
+    TimeSpan? TimeDuration { get; }
+    TimeSpan? Delay { get; }
+}

@@ -41,3 +41,8 @@ public class MainBaseEntityModel
     public int? NameLingoKey { get; set; }
     public int? TitleLingoKey { get; set; }
 }
+
+public class MainSubCategoryBaseEntity : MainBaseEntity
+{
+    public Guid? SubCategoryId { get; set; }
+}
