@@ -1,12 +1,22 @@
+using MassTransit;
 using Melvolin.Core.Api.Services;
+using Melvolin.Core.Api.Services.Clients;
+using Melvolin.Core.Api.Services.CloudStorage.Translation;
+using Melvolin.Core.Api.Stubs;
 using Melvolin.Core.Api.Services.Schedule;
 using Melvolin.Core.Api.Services.Schedule.Jobs;
 using Melvolin.Core.Business.DataAccess;
 using Melvolin.Core.Business.Services;
 using Melvolin.Core.Business.Services.Interfaces;
 using Melvolin.Core.Component.Jobs;
+using Melvolin.Core.Domain.Entities.Base;
+using Melvolin.Core.Domain.Entities.Common;
 using Melvolin.Core.Domain.Interfaces;
+using Melvolin.Core.Domain.Models.Google;
 using Melvolin.Core.Domain.Services;
+using Melvolin.Core.Domain.Services.Google;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -37,9 +47,12 @@ public class TestRecord : IMassTransitRoute, INavigationAccessPath
     public Guid? ProposerId { get; set; }
 }
 
+public class TestNamedRecord : MainBaseEntity;
+
 public class TestDbContext(DbContextOptions<TestDbContext> options) : BaseDbContext(options)
 {
     public DbSet<TestRecord> Records { get; set; }
+    public DbSet<TestNamedRecord> NamedRecords { get; set; }
 }
 
 record ProjectMetadata(string Name, string QuartzDbName) : IProjectMetadata;
@@ -50,6 +63,9 @@ record ProjectMetadata(string Name, string QuartzDbName) : IProjectMetadata;
 public class ServiceFixture : IAsyncLifetime
 {
     public IHost Host { get; private set; }
+    /// <summary>The stand-ins of stubs/ on a free port.</summary>
+    public WebApplication Stubs { get; private set; }
+    public string StubUrl => Stubs.Urls.First();
     public IServiceProvider Services => Host.Services;
 
     static string Setting(string name, string fallback) => Environment.GetEnvironmentVariable(name) ?? fallback;
@@ -60,10 +76,20 @@ public class ServiceFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        var stubs = WebApplication.CreateSlimBuilder();
+        stubs.WebHost.UseUrls("http://127.0.0.1:0");
+        stubs.Services.AddStubs();
+        Stubs = stubs.Build();
+        Stubs.MapStubs();
+        await Stubs.StartAsync();
         Host = new HostBuilder().ConfigureServices(services =>
         {
             services.AddLogging();
-            services.AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
+            services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["LingoClientUrl"] = StubUrl + "/lingo/",
+                ["GoogleTranslationBaseUri"] = StubUrl + "/google/", ["GoogleTranslationApiKey"] = "stub-key"
+            }).Build());
             services.AddDbContext<TestDbContext>(o => o.UseNpgsql(ConnectionString(Setting("PG_MICROSERVICE_DB_NAME", "melvolin") + "_tests"), x => x.UseNetTopologySuite()));
             services.AddScoped<BaseDbContext>(f => f.GetRequiredService<TestDbContext>());
             services.AddSingleton<IProjectMetadata>(new ProjectMetadata("Melvolin.Tests", "quartz"));
@@ -74,6 +100,19 @@ public class ServiceFixture : IAsyncLifetime
             services.AddTransient<IActionProcessingService, ActionProcessingService>();
             services.AddTransient<IBackgroundJobService, QuartzBackgroundJobService>();
             services.AddTransient<ActionProcessingJob>();
+            services.AddHttpClient();
+            services.AddSingleton<IAppSettingProvider, DbAppSettingProvider>();
+            services.AddTransient<LingoClientService>();
+            services.AddSingleton<GoogleCloudTranslationService>();
+            services.AddSingleton<ITranslationService, GoogleCloudTranslationService>(f => f.GetService<GoogleCloudTranslationService>());
+            services.AddTransient<LingoSettings>();
+            services.AddTransient<LingoTranslationJob>();
+            services.AddSingleton(Stubs.Services.GetRequiredService<LingoStore>());
+            services.AddMassTransit(x =>
+            {
+                x.AddConsumers(typeof(LingoStore).Assembly);
+                x.UsingInMemory((context, cfg) => cfg.ConfigureEndpoints(context));
+            });
             services.AddSingleton<IJobFactory, GenericJobFactory>();
             services.AddQuartz(q =>
             {
@@ -97,6 +136,8 @@ public class ServiceFixture : IAsyncLifetime
             var context = scope.ServiceProvider.GetRequiredService<TestDbContext>();
             await context.Database.EnsureDeletedAsync();
             await context.Database.EnsureCreatedAsync();
+            context.AppSettings.Add(new AppSetting { Key = "LingoProjectName", Value = "from-database" });
+            await context.SaveChangesAsync();
         }
         await (await Services.GetRequiredService<ISchedulerFactory>().GetScheduler()).Clear();
         await Host.StartAsync();
@@ -106,6 +147,7 @@ public class ServiceFixture : IAsyncLifetime
     {
         await Host.StopAsync();
         Host.Dispose();
+        await Stubs.StopAsync();
     }
 
     public static async Task<bool> WaitFor(Func<Task<bool>> condition, int seconds = 30)

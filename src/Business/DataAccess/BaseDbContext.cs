@@ -15,6 +15,7 @@ public abstract class BaseDbContext(DbContextOptions options) : DbContext(option
 
     public DbSet<ActionCommon> Actions { get; set; }
     public DbSet<AggregatedData> AggregatedData { get; set; }
+    public DbSet<AppSetting> AppSettings { get; set; }
     public DbSet<BackgroundTaskStatus> BackgroundTaskStatuses { get; set; }
     public DbSet<MelvolinProjectInformation> MelvolinProjectInformation { get; set; }
 

@@ -45,12 +45,12 @@ public class LingoClientService : ILingoClientService
         return Task.CompletedTask;
     }
     /// <summary>
-    /// Returns the cached list whenever it is non-empty, so forceReload has no effect. An empty
+    /// Returns the cached list whenever it is non-empty unless forceReload is set. An empty
     /// list from the service causes a refetch on the next call.
     /// </summary>
     public async Task<List<LingoCode>> GetAllLanguageCodesAsync(bool forceReload = false)
     {
-        if (_languageCodes != null && _languageCodes.Count > 0)
+        if (!forceReload && _languageCodes != null && _languageCodes.Count > 0)
         {
             return _languageCodes;
         }
@@ -61,16 +61,14 @@ public class LingoClientService : ILingoClientService
     }
     public async Task<LingoCode> GetLanguageCodeAsync(string languageCode, bool forceReload = false)
     {
-        if (_languageCodes != null && _languageCodes.Count > 0)
+        if (!forceReload && _languageCodes != null && _languageCodes.Count > 0)
         {
-            // Matching lower-cases only the stored code, so languageCode must already be
-            // lower-case. For example, "en" matches, but "EN" finds nothing and returns null.
-            return _languageCodes.FirstOrDefault(f => f.Alpha2Code.ToLower() == languageCode);
+            return _languageCodes.FirstOrDefault(f => string.Equals(f.Alpha2Code, languageCode, StringComparison.OrdinalIgnoreCase));
         }
         string params1 = "$select=Id,Alpha2Code";
         string url = $"{_url}lingoisocodes?{params1}";
         _languageCodes = await _client.GetFromJsonAsync<List<LingoCode>>(url);
-        return _languageCodes.FirstOrDefault(f => f.Alpha2Code.ToLower() == languageCode);
+        return _languageCodes.FirstOrDefault(f => string.Equals(f.Alpha2Code, languageCode, StringComparison.OrdinalIgnoreCase));
     }
     public async Task<List<LingoTranslationResponse>> FindAllLingoKeysAsync(string parent, string input, string sourceLanguageCode)
     {
@@ -92,7 +90,7 @@ public class LingoClientService : ILingoClientService
         {
             // Assumes the code list is already loaded; a null cache throws here. An unknown code
             // drops the language filter instead of failing.
-            LingoCode lingoSourceLanguageCode = _languageCodes.FirstOrDefault(f => f.Alpha2Code.ToLower() == sourceLanguageCode);
+            LingoCode lingoSourceLanguageCode = _languageCodes.FirstOrDefault(f => string.Equals(f.Alpha2Code, sourceLanguageCode, StringComparison.OrdinalIgnoreCase));
 
             if (lingoSourceLanguageCode != null)
             {
@@ -122,13 +120,15 @@ public class LingoClientService : ILingoClientService
             }
             else
             {
-                // The translation and the new record built below are not stored on the entity or
-                // sent anywhere, so NameLingoKey stays null on this path.
-                var translatedValue = await _translationService.TranslateTextAsync(projectName, entity.Title, targetLanguageCode);
+                // The Name is translated and sent as a new translation; its answer gives the key.
+                var translatedValue = await _translationService.TranslateTextAsync(projectName, entity.Name, targetLanguageCode);
                 if (string.IsNullOrEmpty(translatedValue) == false)
                 {
                     var createLingoKey = CreateLingoTranslation(targetLanguageCode);
-                    createLingoKey.InputText = entity.Title;
+                    createLingoKey.InputText = entity.Name;
+                    createLingoKey.TranslationText = translatedValue;
+                    var created = await _client.PostAsJsonAsync($"{_url}lingotranslations", createLingoKey);
+                    entity.NameLingoKey = (await created.Content.ReadFromJsonAsync<LingoTranslationResponse>()).LingoKey;
                 }
             }
         }
@@ -145,9 +145,8 @@ public class LingoClientService : ILingoClientService
     }
     private LingoTranslationCommon CreateLingoTranslation(string targetLanguageCode)
     {
-        // This comparison is case-sensitive, unlike the lower-cased lookups above. An unmatched
-        // code leaves LingoIsoCodeId unset.
-        var languageCode = _languageCodes.FirstOrDefault(f => f.Alpha2Code == targetLanguageCode);
+        // An unmatched code leaves LingoIsoCodeId unset.
+        var languageCode = _languageCodes.FirstOrDefault(f => string.Equals(f.Alpha2Code, targetLanguageCode, StringComparison.OrdinalIgnoreCase));
 
         var result = new LingoTranslationCommon
         {

@@ -193,8 +193,7 @@ public class LingoTranslationJob(IServiceScopeFactory scopeFactory) : IJob
                 });
                 // Send the LingoTranslationCommon object as request and wait for the consumer to respond.
                 var response = await _requestClient.GetResponse<Component.Models.BucketManager.LingoTranslationConsumerResponse>(lingoTranslationCommon);
-                // A failed consumer response leaves lingoKey null, yet the result is still true,
-                // so callers may store a null key.
+                // A failed consumer response leaves lingoKey null, and the result false.
                 if (response.Message.IsSuccessfullyCompleted)
                 {
                     lingoKey = response.Message.LingoKey;
@@ -207,9 +206,8 @@ public class LingoTranslationJob(IServiceScopeFactory scopeFactory) : IJob
             lingoKey = lingoTranslation.LingoKey;
         }
 
-        // Result is always true; callers cannot tell a found key from a failed request other than
-        // by a null key.
-        return (true, lingoKey);
+        // True only when a key was found or created.
+        return (lingoKey != null, lingoKey);
     }
 
     /// <summary>
