@@ -591,7 +591,7 @@ public static class CoreStartup
      private static string QuartzConnectionString(IConfiguration configuration, string dbName = null)
     {
         return $"Host={configuration["POSTGRES_HOST"]};Database={(dbName.IsNullOrEmpty()? configuration["PG_QUARTZ_DB_NAME"] :  dbName)};" +
-        $"Username={configuration["PG_QUARTZ_DB_USER"]};Password={configuration["PG_QUARTZ_DB_PASS"]};Port={configuration["POSTGRES_PORT"]}";
+        $"Username={configuration["PG_QUARTZ_DB_USER"]};Password={configuration["PG_QUARTZ_DB_PASS"]};Port={configuration["POSTGRES_PORT"]};Enlist=false";
     }
     
     #endregion

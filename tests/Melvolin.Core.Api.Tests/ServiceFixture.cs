@@ -1,20 +1,10 @@
 using MassTransit;
-using Melvolin.Core.Api.Services;
-using Melvolin.Core.Api.Services.Clients;
-using Melvolin.Core.Api.Services.CloudStorage.Translation;
+using Melvolin.Core.Api.Startup;
 using Melvolin.Core.Api.Stubs;
-using Melvolin.Core.Api.Services.Schedule;
-using Melvolin.Core.Api.Services.Schedule.Jobs;
 using Melvolin.Core.Business.DataAccess;
-using Melvolin.Core.Business.Services;
-using Melvolin.Core.Business.Services.Interfaces;
-using Melvolin.Core.Component.Jobs;
 using Melvolin.Core.Domain.Entities.Base;
 using Melvolin.Core.Domain.Entities.Common;
 using Melvolin.Core.Domain.Interfaces;
-using Melvolin.Core.Domain.Models.Google;
-using Melvolin.Core.Domain.Services;
-using Melvolin.Core.Domain.Services.Google;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
@@ -22,7 +12,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Quartz;
-using Quartz.Spi;
 
 namespace Melvolin.Core.Api.Tests;
 
@@ -55,10 +44,8 @@ public class TestDbContext(DbContextOptions<TestDbContext> options) : BaseDbCont
     public DbSet<TestNamedRecord> NamedRecords { get; set; }
 }
 
-record ProjectMetadata(string Name, string QuartzDbName) : IProjectMetadata;
-
 /// <summary>
-/// One host for all tests, on the local PostgreSQL (scripts/postgres.sh), wired as CoreStartup wires a service.
+/// One host for the service tests, on the local PostgreSQL (scripts/postgres.sh), wired through CoreStartup.
 /// </summary>
 public class ServiceFixture : IAsyncLifetime
 {
@@ -70,9 +57,7 @@ public class ServiceFixture : IAsyncLifetime
 
     static string Setting(string name, string fallback) => Environment.GetEnvironmentVariable(name) ?? fallback;
 
-    static string ConnectionString(string database) =>
-        $"Host={Setting("POSTGRES_HOST", "127.0.0.1")};Port={Setting("POSTGRES_PORT", "5432")};Database={database};" +
-        $"Username={Setting("PG_MICROSERVICE_DB_USER", "melvolin")};Password={Setting("PG_MICROSERVICE_DB_PASS", "melvolin")}";
+    static readonly string User = Setting("PG_MICROSERVICE_DB_USER", "melvolin"), Password = Setting("PG_MICROSERVICE_DB_PASS", "melvolin");
 
     public async Task InitializeAsync()
     {
@@ -82,66 +67,44 @@ public class ServiceFixture : IAsyncLifetime
         Stubs = stubs.Build();
         Stubs.MapStubs();
         await Stubs.StartAsync();
+        var settings = new Dictionary<string, string>
+        {
+            ["POSTGRES_HOST"] = Setting("POSTGRES_HOST", "127.0.0.1"), ["POSTGRES_PORT"] = Setting("POSTGRES_PORT", "5432"),
+            ["PG_MICROSERVICE_DB_NAME"] = Setting("PG_MICROSERVICE_DB_NAME", "melvolin") + "_tests",
+            ["PG_MICROSERVICE_DB_USER"] = User, ["PG_MICROSERVICE_DB_PASS"] = Password,
+            ["PG_QUARTZ_DB_USER"] = User, ["PG_QUARTZ_DB_PASS"] = Password,
+            ["ApiURLs:StateManagement"] = StubUrl + "/statem/",
+            ["LingoClientUrl"] = StubUrl + "/lingo/",
+            ["GoogleTranslationBaseUri"] = StubUrl + "/google/", ["GoogleTranslationApiKey"] = "stub-key"
+        };
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(settings).Build();
         Host = new HostBuilder().ConfigureServices(services =>
         {
             services.AddLogging();
-            services.AddHttpClient();
-            services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
-            {
-                ["LingoClientUrl"] = StubUrl + "/lingo/",
-                ["GoogleTranslationBaseUri"] = StubUrl + "/google/", ["GoogleTranslationApiKey"] = "stub-key"
-            }).Build());
-            services.AddDbContext<TestDbContext>(o => o.UseNpgsql(ConnectionString(Setting("PG_MICROSERVICE_DB_NAME", "melvolin") + "_tests"), x => x.UseNetTopologySuite()));
-            services.AddScoped<BaseDbContext>(f => f.GetRequiredService<TestDbContext>());
-            services.AddSingleton<IProjectMetadata>(new ProjectMetadata("Melvolin.Tests", "quartz"));
-            services.AddSingleton<IRawSqlService, PostgresRawSqlService>();
-            services.AddTransient(typeof(IRepository), typeof(EfRepository));
-            services.AddTransient<BackgroundTaskService>();
-            services.AddTransient<IBackgroundTaskService, BackgroundTaskService>(f => f.GetService<BackgroundTaskService>());
-            services.AddTransient<IActionProcessingService, ActionProcessingService>();
-            services.AddTransient<IBackgroundJobService, QuartzBackgroundJobService>();
-            services.AddTransient<ActionProcessingJob>();
-            services.AddHttpClient();
-            services.AddSingleton<IAppSettingProvider, DbAppSettingProvider>();
-            services.AddTransient<LingoClientService>();
-            services.AddSingleton<GoogleCloudTranslationService>();
-            services.AddSingleton<ITranslationService, GoogleCloudTranslationService>(f => f.GetService<GoogleCloudTranslationService>());
-            services.AddTransient<LingoSettings>();
-            services.AddTransient<LingoTranslationJob>();
+            services.AddSingleton<IConfiguration>(configuration);
+            services.MelvolinAddCommonServices(configuration, "Melvolin.Tests", useSwagger: false, useDefaultQuartzDb: false,
+                customQuartzDbName: Setting("PG_QUARTZ_DB_NAME", "quartz"));
+            services.AddDefaultDbContext(configuration, typeof(TestDbContext));
+            services.MelvolinAddBackgroundServices();
+            services.MelvolinAddQuartzJobs();
             services.AddSingleton(Stubs.Services.GetRequiredService<LingoStore>());
             services.AddMassTransit(x =>
             {
                 x.AddConsumers(typeof(LingoStore).Assembly);
                 x.UsingInMemory((context, cfg) => cfg.ConfigureEndpoints(context));
             });
-            services.AddSingleton<IJobFactory, GenericJobFactory>();
-            services.AddQuartz(q =>
-            {
-                q.SchedulerName = "Melvolin.Tests";
-                q.SchedulerId = "AUTO";
-                q.Properties.Add("quartz.serializer.type", "newtonsoft");
-                q.UseJobFactory<GenericJobFactory>();
-                q.UsePersistentStore(s =>
-                {
-                    s.UseProperties = true;
-                    s.PerformSchemaValidation = true;
-                    s.UsePostgres(ConnectionString(Setting("PG_QUARTZ_DB_NAME", "quartz")) + ";Enlist=false");
-                    s.UseClustering();
-                });
-            });
-            services.AddQuartzHostedService();
         }).Build();
 
         await using (var scope = Services.CreateAsyncScope())
+            await scope.ServiceProvider.GetRequiredService<TestDbContext>().Database.EnsureDeletedAsync();
+        await (await Services.GetRequiredService<ISchedulerFactory>().GetScheduler()).Clear();
+        await Host.StartAsync();
+        await using (var scope = Services.CreateAsyncScope())
         {
             var context = scope.ServiceProvider.GetRequiredService<TestDbContext>();
-            await context.Database.EnsureDeletedAsync();
-            await context.Database.EnsureCreatedAsync();
             context.AppSettings.Add(new AppSetting { Key = "LingoProjectName", Value = "from-database" });
             await context.SaveChangesAsync();
         }
-        await (await Services.GetRequiredService<ISchedulerFactory>().GetScheduler()).Clear();
-        await Host.StartAsync();
     }
 
     public async Task DisposeAsync()
