@@ -124,7 +124,7 @@ public static class CoreStartup
         services.AddOptions<SMS_OPTIONS>().Configure<IConfiguration>((a, c) =>
         {
             var b = a;
-            if (c["SMS_OPTIONS"] == null)
+            if (!c.GetSection("SMS_OPTIONS").Exists())
             {
                 var k = "SMS_OPTIONS";
                 b.FROM_PHONE_NUMBER = c[k + "_FROM_PHONE_NUMBER"];
@@ -140,7 +140,7 @@ public static class CoreStartup
         services.AddOptions<SMS_OPTIONS>().Configure<IConfiguration>((a, c) =>
         {
             var b = a;
-            if (c["SMS_OPTIONS"] == null)
+            if (!c.GetSection("SMS_OPTIONS").Exists())
             {
                 var k = "SMS_OPTIONS";
                 b.FROM_PHONE_NUMBER = c[k + "_FROM_PHONE_NUMBER"];
@@ -156,7 +156,7 @@ public static class CoreStartup
         services.AddOptions<EMAIL_OPTIONS>().Configure<IConfiguration>((a, c) =>
         {
             var b = a;
-            if (config["EMAIL_OPTIONS"] == null)
+            if (!config.GetSection("EMAIL_OPTIONS").Exists())
             {
                 var k = "EMAIL_OPTIONS";
                 b.FROM_EMAIL = config[k + "_FROM_EMAIL"];

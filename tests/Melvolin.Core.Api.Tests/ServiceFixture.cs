@@ -111,6 +111,7 @@ public class ServiceFixture : IAsyncLifetime
     {
         await Host.StopAsync();
         Host.Dispose();
+        Quartz.Logging.LogProvider.SetCurrentLogProvider(null);
         await Stubs.StopAsync();
     }
 
@@ -123,4 +124,4 @@ public class ServiceFixture : IAsyncLifetime
 }
 
 [CollectionDefinition("service")]
-public class ServiceCollection : ICollectionFixture<ServiceFixture>;
+public class ServiceHostCollection : ICollectionFixture<ServiceFixture>;
