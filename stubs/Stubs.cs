@@ -15,18 +15,20 @@ public static class StubExtensions
         services.AddOData(options => options.EnableAll());
         services.AddSingleton<LingoStore>();
         services.AddSingleton<PhraseTable>();
+        services.AddSingleton<StatemStore>();
         return services;
     }
 
     /// <summary>
-    /// The lingo service under /lingo/, Google Cloud Translation v2 under /google/ and Microsoft
-    /// Graph's /v1.0/me.
+    /// The lingo service under /lingo/, Google Cloud Translation v2 under /google/, Microsoft
+    /// Graph's /v1.0/me and the state-management service under /statem/.
     /// </summary>
     public static IEndpointRouteBuilder MapStubs(this IEndpointRouteBuilder app)
     {
         LingoStore.Map(app);
         PhraseTable.Map(app);
         app.MapGraph();
+        StatemStore.Map(app);
         return app;
     }
 }
