@@ -17,8 +17,8 @@ public class BackgroundTaskStatus
     public DateTime StartTime { get; set; }
     public DateTime? EndTime { get; set; }
     public int Progress { get; set; }
-    public string? MessageType { get; set; }
-    public string? Message { get; set; }
+    public string MessageType { get; set; }
+    public string Message { get; set; }
 }
 
 public class MelvolinProjectInformation
