@@ -40,9 +40,9 @@ public class StatemStore
         foreach (var (type, rows) in copies)
         foreach (var property in type.GetProperties().Where(p => p.CanWrite))
         {
-            var single = copies.Keys.FirstOrDefault(t => property.PropertyType.IsAssignableFrom(t));
+            var single = copies.Keys.FirstOrDefault(t => property.PropertyType == t);
             var element = property.PropertyType.IsGenericType ? property.PropertyType.GetGenericArguments()[0] : null;
-            var many = element == null ? null : copies.Keys.FirstOrDefault(t => element.IsAssignableFrom(t) && typeof(IEnumerable).IsAssignableFrom(property.PropertyType));
+            var many = element == null ? null : copies.Keys.FirstOrDefault(t => element == t && typeof(IEnumerable).IsAssignableFrom(property.PropertyType));
             foreach (var row in rows)
             {
                 if (single != null && type.GetProperty(property.Name + "Id")?.GetValue(row) is Guid id)

@@ -16,6 +16,7 @@ public static class StubExtensions
         services.AddSingleton<LingoStore>();
         services.AddSingleton<PhraseTable>();
         services.AddSingleton<StatemStore>();
+        services.AddSingleton<StateMachineInstances>();
         return services;
     }
 

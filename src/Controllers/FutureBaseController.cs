@@ -108,7 +108,7 @@ namespace Melvolin.Core.Api.Controllers
                 if (model.ExecutionType == ModelExecutionType.DirectUrl)
                 {
                     var client = Http.CreateClient();
-                    await client.PostAsJsonAsync(model.ModelAPI, model.ModelData);
+                    await client.PostAsync(model.ModelAPI, new StringContent(model.ModelData, System.Text.Encoding.UTF8, "application/json"));
                     return Ok();
                 }
                 if (model.ExecutionType == ModelExecutionType.Backup || model.ExecutionType==ModelExecutionType.Consumer)
@@ -153,7 +153,7 @@ namespace Melvolin.Core.Api.Controllers
                 if(model.ExecutionType==ModelExecutionType.Tasker)
                 {
                     var resp=await CallConsumer(model);
-                    if (((IMessage)resp.Message).IsSuccessfullyCompleted)
+                    if (resp.Message.IsSuccessfullyCompleted)
                     {
                         PayloadBoxModel box = new();
 
@@ -365,7 +365,7 @@ namespace Melvolin.Core.Api.Controllers
                 cp.EarlyFinishDuration = cp.EarlyStartDuration;
                 return;
             }
-            TimeSpan hrsAccu = cp.Duration / serviceHours;
+            TimeSpan hrsAccu = TimeSpan.FromDays(cp.Duration.TotalHours / serviceHours);
             cp.EarlyFinishDuration = cp.EarlyStartDuration + hrsAccu;
         }
 
@@ -599,7 +599,7 @@ namespace Melvolin.Core.Api.Controllers
             var finder = Provider.GetService<ICriticalPathFinder>();
 
             var client = Http.CreateClient("statem");
-            var url = $"RoutingSlipDetail?$filter=Deleted ne true and ParentItineraryId eq {itineraryId} or ItineraryId eq {itineraryId} &$expand=Itinerary($expand=ItineraryActivities($expand=Activity))";
+            var url = $"RoutingSlipDetail?$filter=Deleted ne true and ParentItineraryId eq {itineraryId} or ItineraryId eq {itineraryId} &$expand=Itinerary($expand=ItineraryActivities($expand=Activity), Activity)";
 
             var rsd = await client.GetFromJsonAsync<List<RoutingSlipDetailCommonDto>>(url);
             rsd!.Select(s => new Node(s)).ToList();
@@ -619,21 +619,21 @@ namespace Melvolin.Core.Api.Controllers
                     Node node = new()
                     {
                         Id = NewId.NextGuid(),
-                        TemplateId = o.ActivityId!.Value,
+                        TemplateId = o.ItineraryId!.Value,
                         CorrelationId = correlationId,
                         Entity = null!,
-                        Duration = o.Activity.TimeDuration ?? TimeSpan.Zero,
-                        NodeType = NodeType.Activity,
+                        Duration = o.Itinerary.TimeDuration ?? TimeSpan.Zero,
+                        NodeType = NodeType.Itinerary,
                         ObjectConsentId = objectConsentId,
                         ObjectId = objectId,
-                        Autorun = o.Activity.AutoRun.GetValueOrDefault(),
-                        Name = o.Activity.Name,
-                        Title = o.Activity.Title,
-                        NumberOfSlots = o.Activity.NumberOfSlots,
-                        Delay = o.Activity.Delay,
-                        LinkInId = o.Activity.LinkInId,
-                        LinkOutId = o.Activity.LinkOutId,
-                        ExtendedData = o.Activity.ExtendedData,
+                        Autorun = o.Itinerary.Activity.AutoRun.GetValueOrDefault(),
+                        Name = o.Itinerary.Name,
+                        Title = o.Itinerary.Title,
+                        NumberOfSlots = o.Itinerary.NumberOfSlots,
+                        Delay = o.Itinerary.Delay,
+                        LinkInId = o.Itinerary.LinkInId,
+                        LinkOutId = o.Itinerary.LinkOutId,
+                        ExtendedData = o.Itinerary.ExtendedData,
                         TrackingNumber = trackingNumber,
                         SubCategoryId = subCategoryId,
                         TransactionConsentId = transactionConsentId,
@@ -718,7 +718,7 @@ namespace Melvolin.Core.Api.Controllers
             };
             finder!.CalculateDuration = k =>
             {
-                k.EarlyFinishDuration= TimeSpan.FromDays(k.Duration.TotalHours / serviceHours);
+                k.EarlyFinishDuration= k.EarlyStartDuration + TimeSpan.FromDays(k.Duration.TotalHours / serviceHours);
 
             };
 
