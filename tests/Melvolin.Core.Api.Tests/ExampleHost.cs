@@ -2,6 +2,9 @@ using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Quartz;
+using Quartz.Impl.Matchers;
 
 // Quartz logs through the logger factory of a host, process-wide: hosts must not overlap, so test
 // collections (one host each) run one after another, and each host lets go of it when it stops.
@@ -46,6 +49,16 @@ public class ExampleHost : WebApplicationFactory<Program>
     {
         await base.DisposeAsync();
         Quartz.Logging.LogProvider.SetCurrentLogProvider(null);
+    }
+
+    /// <summary>
+    /// Waits until the service's job store holds no job, so background jobs (a translation saving its
+    /// record) are done before a test changes or reads what they touch.
+    /// </summary>
+    public async Task JobsDone()
+    {
+        var scheduler = await Services.GetRequiredService<ISchedulerFactory>().GetScheduler("Melvolin.Example");
+        Assert.True(await ServiceFixture.WaitFor(async () => (await scheduler.GetJobKeys(GroupMatcher<JobKey>.AnyGroup())).Count == 0));
     }
 
     public HttpClient Client()

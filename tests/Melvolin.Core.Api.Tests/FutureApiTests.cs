@@ -107,6 +107,7 @@ public class FutureApiTests(ExampleHost host) : IClassFixture<ExampleHost>
         var id = Guid.NewGuid();
         async Task<string> Name() => (string)(await Send(id.ToString(), method: "GET")).body?["name"];
         Assert.Equal(HttpStatusCode.OK, (await Gm(0, 0, Post, new { Id = id, Name = "added" })).status);
+        await host.JobsDone();
         Assert.Equal("added", await Name());
         await Gm(0, 2, Put, new { Id = id, Name = "put" });
         Assert.Equal("put", await Name());
