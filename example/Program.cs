@@ -22,7 +22,7 @@ builder.Services.MelvolinAddCommonServices(builder.Configuration, "Melvolin.Exam
 builder.Services.AddDefaultDbContext(builder.Configuration, typeof(ExampleDbContext));
 builder.Services.MelvolinAddBackgroundServices();
 builder.Services.MelvolinAddQuartzJobs();
-builder.Services.AddSingleton(new ContractMetaData { ContractApiKey = 1, ContractModel = typeof(NoteContract), ContractProperties = [nameof(Note.Amount)] });
+builder.Services.AddSingleton(new ContractMetaData { ContractApiKey = 1, ContractModel = typeof(Melvolin.Example.NoteContract), ContractProperties = [nameof(Note.Amount)] });
 builder.Services.AddMassTransit(x =>
 {
     x.AddConsumers(typeof(StubExtensions).Assembly);
@@ -68,13 +68,17 @@ public class NotePostModel : IKey, IApprobationBase, ITransitRoute, IDataSynchro
     public bool IsBroadcast { get; set; }
 }
 
-public class NotePutModel : IKey
+public class NotePutModel : IKey, IMainBaseEntity
 {
     public Guid Id { get; set; }
     public int ConsentKey { get; set; }
     public string Name { get; set; }
     public string Title { get; set; }
     public decimal Amount { get; set; }
+    bool IBaseEntity.IsBin { get; set; }
+    bool IBaseEntity.Deleted { get; set; }
+    int? IMainBaseEntity.NameLingoKey { get; set; }
+    int? IMainBaseEntity.TitleLingoKey { get; set; }
 }
 
 public class NotePatchModel : NotePutModel;
@@ -89,9 +93,13 @@ public class NoteViewModel
     public int? TitleLingoKey { get; set; }
 }
 
-public class NoteContract : ContractBase
+namespace Melvolin.Example
 {
-    public decimal Amount { get; set; }
+    // Message types published on the bus need a namespace.
+    public class NoteContract : ContractBase
+    {
+        public decimal Amount { get; set; }
+    }
 }
 
 public class ExampleDbContext(DbContextOptions<ExampleDbContext> options) : BaseDbContext(options)

@@ -202,7 +202,7 @@ namespace Melvolin.Core.Api.Controllers
                     Message.IsSuccessfullyCompleted = false;
                     Message.Message = "ActivityId is required field";
                     await this.Repository.DeleteAsync(entity);
-                    throw new Exception();
+                    throw new Exception(Message.Message);
                 }
 
                 string ep = $"{nameof(Activity)}?$filter=Id eq {jb.ActivityId}";
@@ -332,8 +332,9 @@ namespace Melvolin.Core.Api.Controllers
                     return BadRequest(SerializedModelState);
                 }
                 var Old_Entity = this.Repository.GetById(model.Id);
+                var Old_Names = Old_Entity.CopyProperties<MainBaseEntity>();
                 await this.Repository.UpdateAsync(Mapper.Map(model, Old_Entity));
-                if (model is IMainBaseEntity me && Old_Entity is IMainBaseEntity oldEn)
+                if (model is IMainBaseEntity me && Old_Names is IMainBaseEntity oldEn)
                 {
                     if (me.Name != oldEn.Name || me.Title != oldEn.Title)
                     {
@@ -395,7 +396,7 @@ namespace Melvolin.Core.Api.Controllers
                 {
                     await TranslateEntity(Old_Entity);
                 }
-                if (model.TryGetValue(nameof(ISyncWithConsent.IsBroadcast), out object IsBroadcast) && (bool)IsBroadcast)
+                if (model.TryGetValue(nameof(ISyncWithConsent.IsBroadcast), out object IsBroadcast) && bool.Parse(IsBroadcast.ToString()))
                 {
                     var jsobj = model.ToJsonStoreObject<TEntity>(true);
                     jsobj.OperationType = DBOperationType.PropertyUpdate;
@@ -452,11 +453,14 @@ namespace Melvolin.Core.Api.Controllers
         {
             try
             {
-                _ = this.provider.GetService<IRawSqlService>();
+                var db = this.provider.GetService<IRawSqlService>();
 
-                this.Provider.GetService<BaseDbContext>().GetTableName(typeof(TEntity));
+                var tableName = this.Provider.GetService<BaseDbContext>().GetTableName(typeof(TEntity));
+                if (!PostgresAggregates.IsValidAggregate(aggregationFunction))
+                    throw new Exception($"Invalid aggregated function: {aggregationFunction}. The aggregate function not exist in PostgreSQL");
+                var field = new PropertyModel { Name = typeof(TEntity).GetProperty(targetModelField, System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).Name, Type = fieldType };
 
-                return this.Ok();
+                return this.Ok(await db.QuerySingleAsync<decimal?>($@"select {field.ToAggregatedMethod(aggregationFunction)} from ""{tableName}""", null));
             }
             catch (Exception ex)
             {
@@ -544,7 +548,7 @@ namespace Melvolin.Core.Api.Controllers
 
         }
 
-        [HttpPost("collection")]
+        [HttpPut("collection")]
         public virtual async Task<IActionResult> PutCollection([FromBody] IEnumerable<TPatchModel> modelCollection)
         {
             if (!ModelState.IsValid)
@@ -570,7 +574,7 @@ namespace Melvolin.Core.Api.Controllers
                 return BadRequest(ex.Message);
             }
         }
-        [HttpPost("collection")]
+        [HttpPatch("collection")]
         public virtual async Task<IActionResult> PatchCollection([FromBody] IEnumerable<TPatchModel> modelCollection)
         {
             if (!ModelState.IsValid)

@@ -34,6 +34,8 @@ public class LingoTests(ServiceFixture fixture)
         var en = await Post<LingoIsoCode>("/lingo/lingoisocodes", new LingoIsoCode { Alpha2Code = "en" });
         var fr = await Post<LingoIsoCode>("/lingo/lingoisocodes", new LingoIsoCode { Alpha2Code = "fr" });
         var hello = await Post<LingoTranslation>("/lingo/lingotranslations", new LingoTranslation { InputText = "Hello", TranslationText = "Bonjour", LingoIsoCodeId = en.Id });
+        await using var scope = fixture.Services.CreateAsyncScope(); // the client's codes are process-wide: take this host's
+        await scope.ServiceProvider.GetRequiredService<LingoClientService>().GetAllLanguageCodesAsync(forceReload: true);
         return (en, fr, hello.LingoKey);
     }
 

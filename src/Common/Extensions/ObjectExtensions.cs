@@ -23,8 +23,20 @@ public static class ObjectExtensions
         return JsonConvert.SerializeObject(obj, new JsonSerializerSettings
         {
             ReferenceLoopHandling = referenceLoopHandling,
-            ContractResolver = isdeep ? new DefaultContractResolver() : new ShallowContractResolver()
+            ContractResolver = isdeep ? new DefaultContractResolver() : new ShallowContractResolver(),
+            Converters = [new JsonElementConverter()]
         });
+    }
+
+    /// <summary>
+    /// Writes a System.Text.Json element (a value of a dictionary bound from a request) as its own JSON.
+    /// </summary>
+    private class JsonElementConverter : JsonConverter<System.Text.Json.JsonElement>
+    {
+        public override void WriteJson(JsonWriter writer, System.Text.Json.JsonElement value, JsonSerializer serializer) => writer.WriteRawValue(value.GetRawText());
+
+        public override System.Text.Json.JsonElement ReadJson(JsonReader reader, Type objectType, System.Text.Json.JsonElement existingValue, bool hasExistingValue, JsonSerializer serializer) =>
+            System.Text.Json.JsonDocument.Parse(Newtonsoft.Json.Linq.JToken.ReadFrom(reader).ToString()).RootElement;
     }
 
     private class ShallowContractResolver : DefaultContractResolver
