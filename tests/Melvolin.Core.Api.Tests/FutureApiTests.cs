@@ -111,6 +111,7 @@ public class FutureApiTests(ExampleHost host) : IClassFixture<ExampleHost>
         Assert.Equal("added", await Name());
         await Gm(0, 2, Put, new { Id = id, Name = "put" });
         Assert.Equal("put", await Name());
+        await host.JobsDone();
         await Gm(0, 2, "NotePatchModel, Melvolin.Core.Api.Example", new { Id = id, Name = "patched" });
         Assert.Equal("patched", await Name());
         Assert.Equal(HttpStatusCode.BadRequest, (await Gm(0, 0, Put, new { })).status);
