@@ -2,6 +2,7 @@
 using MassTransit;
 using Newtonsoft.Json;
 using Melvolin.Core.Business.Services.Interfaces;
+using Melvolin.Core.Common.Extensions;
 using Melvolin.Core.Domain.Contracts;
 
 namespace Melvolin.Core.Business.Services;
@@ -19,7 +20,7 @@ public class ContractService(IEnumerable<ContractMetaData> contracts, IBus bus) 
     /// </summary>
     public Task<T> GetModelAsync<T>(Dictionary<string, object> model, ContractBase contract)
     {
-        JsonConvert.PopulateObject(System.Text.Json.JsonSerializer.Serialize(model), contract,
+        JsonConvert.PopulateObject(model.Serialize(isdeep: true), contract,
             new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
         return Task.FromResult((T)(object)contract);
     }

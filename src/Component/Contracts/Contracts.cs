@@ -80,6 +80,4 @@ public class ActivityInquiryResponse
 
 public class FutureResult
 {
-    public Guid CorrelationId { get; set; }
-    public bool IsSuccessfullyCompleted { get; set; }
 }

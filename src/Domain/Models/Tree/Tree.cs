@@ -13,17 +13,14 @@ public enum NodeType
 }
 
 /// <summary>
-/// The critical-path figures of a step: its duration and its earliest and latest start and finish,
-/// counted from the start of the whole path.
+/// The critical-path figures of a step: its duration and its earliest start and finish, counted
+/// from the start of the whole path.
 /// </summary>
 public interface ICriticalPath
 {
     TimeSpan Duration { get; }
     TimeSpan EarlyStartDuration { get; }
     TimeSpan EarlyFinishDuration { get; set; }
-    TimeSpan LateStartDuration { get; }
-    TimeSpan LateFinishDuration { get; }
-    bool IsCritical { get; }
 }
 
 /// <summary>
