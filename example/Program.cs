@@ -77,8 +77,8 @@ public class NotePutModel : IKey, IMainBaseEntity
     public decimal Amount { get; set; }
     bool IBaseEntity.IsBin { get; set; }
     bool IBaseEntity.Deleted { get; set; }
-    int? IMainBaseEntity.NameLingoKey { get; set; }
-    int? IMainBaseEntity.TitleLingoKey { get; set; }
+    public int? NameLingoKey { get; set; }
+    public int? TitleLingoKey { get; set; }
 }
 
 public class NotePatchModel : NotePutModel;

@@ -40,9 +40,9 @@ public class EntityApiTests(ExampleHost host) : IClassFixture<ExampleHost>
 
     Task<Note> Load(Guid id) => Db(db => db.Notes.AsNoTracking().FirstOrDefaultAsync(n => n.Id == id));
 
-    async Task<Note> Stored(decimal amount, string title = null)
+    async Task<Note> Stored(decimal amount, string title = null, int? lingoKey = null)
     {
-        var note = new Note { Id = Guid.NewGuid(), ConsentKey = key, Name = tag + amount, Title = title, Amount = amount };
+        var note = new Note { Id = Guid.NewGuid(), ConsentKey = key, Name = tag + amount, Title = title, Amount = amount, NameLingoKey = lingoKey, TitleLingoKey = lingoKey };
         await Db(db => { db.Add(note); return db.SaveChangesAsync(); });
         return note;
     }
@@ -128,10 +128,13 @@ public class EntityApiTests(ExampleHost host) : IClassFixture<ExampleHost>
     public async Task Put_saves_and_translates_a_changed_name_and_delete_removes_the_record()
     {
         await Translatable();
-        var note = await Stored(1);
-        await Answer(HttpStatusCode.OK, Put, "api/Notes", new { note.Id, ConsentKey = key, Name = tag, Amount = 5 });
-        Assert.True(await ServiceFixture.WaitFor(async () => (await Load(note.Id)).NameLingoKey != null));
-        Assert.Equal((tag, 5m), ((await Load(note.Id)).Name, (await Load(note.Id)).Amount));
+        await Send(Post, "google/phrases", new Phrase("T" + tag, "en", new()));
+        var note = await Stored(1, "old", 1_000_000);
+        await Answer(HttpStatusCode.OK, Put, "api/Notes", new { note.Id, ConsentKey = key, Name = tag, Title = "T" + tag, Amount = 5 });
+        Assert.True(await ServiceFixture.WaitFor(async () => (await Load(note.Id)).NameLingoKey is not (null or 1_000_000)));
+        int LingoKey(string text) => host.Services.GetRequiredService<LingoStore>().Translations.Single(t => t.InputText == text).LingoKey;
+        var put = await Load(note.Id);
+        Assert.Equal((tag, 5m, LingoKey(tag), LingoKey("T" + tag)), (put.Name, put.Amount, put.NameLingoKey, put.TitleLingoKey));
 
         await Answer(HttpStatusCode.NoContent, Delete, $"api/Notes?id={Guid.NewGuid()}");
         await Answer(HttpStatusCode.OK, Delete, $"api/Notes?id={note.Id}");
