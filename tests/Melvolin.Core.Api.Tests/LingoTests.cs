@@ -1,7 +1,9 @@
+using System.Linq.Expressions;
 using System.Net.Http.Json;
 using Melvolin.Core.Api.Services.Clients;
 using Melvolin.Core.Api.Services.Schedule.Jobs;
 using Melvolin.Core.Api.Stubs;
+using Melvolin.Core.Business.DataAccess;
 using Melvolin.Core.Common.Extensions;
 using Melvolin.Core.Domain.Entities.Base;
 using Melvolin.Core.Domain.Interfaces;
@@ -120,6 +122,23 @@ public class LingoTests(ServiceFixture fixture)
         Assert.IsType<ArgumentException>(await Run(map));
         map.Remove("Project");
         Assert.IsType<KeyNotFoundException>(await Run(map));
+    }
+
+    [Fact]
+    public async Task Repository_Update_of_a_tracked_record_saves_its_changes_over_another_scopes()
+    {
+        var record = await Stored("Hello", "Hello");
+        await using var scope = fixture.Services.CreateAsyncScope();
+        var repository = scope.ServiceProvider.GetRequiredService<IRepository>();
+        Expression<Func<TestNamedRecord, bool>> byId = r => r.Id == record.Id;
+        var tracked = (TestNamedRecord)repository.FindBy(byId, track: true);
+        await using (var other = fixture.Services.CreateAsyncScope())
+            await other.ServiceProvider.GetRequiredService<TestDbContext>().NamedRecords.Where(r => r.Id == record.Id).ExecuteUpdateAsync(s => s.SetProperty(r => r.Title, "Good night"));
+        tracked.NameLingoKey = 3;
+        repository.Update(tracked);
+        await repository.SaveChangesAsync();
+        record = await Load(record.Id);
+        Assert.Equal(("Good night", 3), (record.Title, record.NameLingoKey));
     }
 
     [Fact]

@@ -31,7 +31,13 @@ public class EfRepository(BaseDbContext context) : IRepository
     private TEntity FindFirst<TEntity>(Expression<Func<TEntity, bool>> predicate, bool track) where TEntity : class =>
         (track ? context.Set<TEntity>() : context.Set<TEntity>().AsNoTracking()).FirstOrDefault(predicate);
 
-    public void Update(object entity) => context.Update(entity);
+    /// <summary>
+    /// Attaches an untracked entity as modified; a tracked one keeps its change tracking, so only its changed columns are saved.
+    /// </summary>
+    public void Update(object entity)
+    {
+        if (context.Entry(entity).State == EntityState.Detached) context.Update(entity);
+    }
 
     public Task SaveChangesAsync() => context.SaveChangesAsync();
 }
