@@ -120,7 +120,7 @@ public class LingoTranslationJob(IServiceScopeFactory scopeFactory) : IJob
             }
         }
 
-        // Saves even when no key changed.
+        // Update leaves the tracked record to its change tracking: only the keys set above are written.
         repository.Update(mainEntity);
         await repository.SaveChangesAsync();
 
