@@ -6,6 +6,7 @@ using System.Net.Http.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using MassTransit;
@@ -107,8 +108,13 @@ namespace Melvolin.Core.Api.Controllers
                 }
                 if (model.ExecutionType == ModelExecutionType.DirectUrl)
                 {
+                    // Only the services this one calls (the "ApiURLs" addresses) are posted to.
+                    var target = new Uri(model.ModelAPI);
+                    if (!Provider.GetService<IConfiguration>().GetSection("ApiURLs").GetChildren()
+                            .Any(c => Uri.TryCreate(c.Value, UriKind.Absolute, out var api) && api.GetLeftPart(UriPartial.Authority) == target.GetLeftPart(UriPartial.Authority)))
+                        return BadRequest($"{model.ModelAPI} is not the address of a service in ApiURLs");
                     var client = Http.CreateClient();
-                    await client.PostAsync(model.ModelAPI, new StringContent(model.ModelData, System.Text.Encoding.UTF8, "application/json"));
+                    await client.PostAsync(target, new StringContent(model.ModelData, System.Text.Encoding.UTF8, "application/json"));
                     return Ok();
                 }
                 if (model.ExecutionType == ModelExecutionType.Backup || model.ExecutionType==ModelExecutionType.Consumer)
@@ -347,7 +353,7 @@ namespace Melvolin.Core.Api.Controllers
             {
                 if ((StateCode)_commStatusCode(first.CurrentCommStatus) != StateCode.Observe)
                 {
-                    jsonEntity.Filter.Add(new FilterColumn(nameof(CommStatusModel.CurrentCommStatusId), first.CurrentCommStatus.ToString(), g, RelationalOperator.Equal, LogicalOperator.And));
+                    jsonEntity.Filter.Add(new FilterColumn(nameof(CommStatusModel.CurrentCommStatusId), first.CurrentCommStatusId.ToString(), g, RelationalOperator.Equal, LogicalOperator.And));
                 }
                 validateFromTransition = _commStatusCode(first.TransitionToCommStatus) == StateCode.Pendancy;
             }
@@ -414,7 +420,7 @@ namespace Melvolin.Core.Api.Controllers
         {
             var finder = Provider.GetService<ICriticalPathFinder>();
             var client = Http.CreateClient("statem");
-            var url = $"FutureBuilder?$filter=Deleted ne true and ParentEventId eq {eventId} or EventId eq {eventId} &$expand=Event($expand=Activity)";
+            var url = $"FutureBuilder?$filter=Deleted ne true and (ParentEventId eq {eventId} or EventId eq {eventId}) &$expand=Event($expand=Activity)";
 
             var rsd = await client.GetFromJsonAsync<List<FutureBuilderCommonDto>>(url);
             rsd!.Select(s => new Node(s)).ToList();
@@ -479,7 +485,7 @@ namespace Melvolin.Core.Api.Controllers
         {
             var finder=Provider.GetService<ICriticalPathFinder>();
             var client= Http.CreateClient("statem");
-            var url = $"RoutingSlipDetail?$filter=Deleted ne true and ParentEventId eq {eventId} or EventId eq {eventId} &$expand=Itinerary($expand=ItineraryActivities($expand=Activity), Activity)";
+            var url = $"RoutingSlipDetail?$filter=Deleted ne true and (ParentEventId eq {eventId} or EventId eq {eventId}) &$expand=Itinerary($expand=ItineraryActivities($expand=Activity), Activity)";
 
             var rsd=await client.GetFromJsonAsync<List<RoutingSlipDetailCommonDto>>(url);
             rsd!.Select(s => new Node(s)).ToList();
@@ -599,7 +605,7 @@ namespace Melvolin.Core.Api.Controllers
             var finder = Provider.GetService<ICriticalPathFinder>();
 
             var client = Http.CreateClient("statem");
-            var url = $"RoutingSlipDetail?$filter=Deleted ne true and ParentItineraryId eq {itineraryId} or ItineraryId eq {itineraryId} &$expand=Itinerary($expand=ItineraryActivities($expand=Activity), Activity)";
+            var url = $"RoutingSlipDetail?$filter=Deleted ne true and (ParentItineraryId eq {itineraryId} or ItineraryId eq {itineraryId}) &$expand=Itinerary($expand=ItineraryActivities($expand=Activity), Activity)";
 
             var rsd = await client.GetFromJsonAsync<List<RoutingSlipDetailCommonDto>>(url);
             rsd!.Select(s => new Node(s)).ToList();

@@ -32,7 +32,8 @@ public class FutureApiTests(ExampleHost host) : IClassFixture<ExampleHost>
     }
 
     // Activities, itineraries and events a (8h), b (16h) and c (4h), each itinerary and event on its activity; b and c
-    // follow a in itinerary i, itineraries j and k follow i on the routing slip of event e (8h), events a, b, c its future.
+    // follow a in itinerary i, itineraries j and k follow i on the routing slip of event e (8h), events a, b, c its future;
+    // a deleted future row of e and a deleted k after j are left out.
     async Task<Dictionary<string, Guid>> Graph()
     {
         var id = "aijkbce".ToDictionary(c => c.ToString(), _ => Guid.NewGuid());
@@ -43,9 +44,9 @@ public class FutureApiTests(ExampleHost host) : IClassFixture<ExampleHost>
         await Fill("Event", Timed("e", 8, "a"), Timed("a", 8, "a"), Timed("b", 16, "b"), Timed("c", 4, "c"));
         await Fill("ItineraryActivity", new { itineraryId = id["i"], activityId = id["a"] },
             new { itineraryId = id["i"], activityId = id["b"], parentActivityId = id["a"] }, new { itineraryId = id["i"], activityId = id["c"], parentActivityId = id["a"] });
-        await Fill("RoutingSlipDetail", new { itineraryId = id["i"], eventId = id["e"] },
+        await Fill("RoutingSlipDetail", new { itineraryId = id["i"], eventId = id["e"] }, new { itineraryId = id["k"], eventId = id["e"], parentItineraryId = id["j"], deleted = true },
             new { itineraryId = id["j"], eventId = id["e"], parentItineraryId = id["i"] }, new { itineraryId = id["k"], eventId = id["e"], parentItineraryId = id["i"] });
-        await Fill("FutureBuilder", new { eventId = id["a"], parentEventId = id["e"] }, new { eventId = id["b"], parentEventId = id["e"] }, new { eventId = id["c"], parentEventId = id["e"] });
+        await Fill("FutureBuilder", new { eventId = id["e"], deleted = true }, new { eventId = id["a"], parentEventId = id["e"] }, new { eventId = id["b"], parentEventId = id["e"] }, new { eventId = id["c"], parentEventId = id["e"] });
         return id;
     }
 
@@ -121,9 +122,10 @@ public class FutureApiTests(ExampleHost host) : IClassFixture<ExampleHost>
     }
 
     [Fact]
-    public async Task Gm_direct_url_posts_the_model_data_to_the_model_api()
+    public async Task Gm_direct_url_posts_the_model_data_to_the_model_api_of_a_service_in_ApiURLs()
     {
         var id = Guid.NewGuid();
+        Assert.Equal(HttpStatusCode.BadRequest, (await Gm(1, 0, null, new { Id = id }, api: host.Url.Replace("127.0.0.1", "localhost") + "/api/Notes")).status);
         Assert.Equal(HttpStatusCode.OK, (await Gm(1, 0, null, new { Id = id, Name = "by url" }, api: host.Url + "/api/Notes")).status);
         Assert.Equal("by url", (string)(await Send(id.ToString(), method: "GET")).body["name"]);
     }

@@ -112,6 +112,7 @@ public class StatusMapperCommonDto
 {
     public Guid? CurrentStateId { get; set; }
     public Guid? CurrentStatusId { get; set; }
+    public Guid? CurrentCommStatusId { get; set; }
     public Guid? TransitionToStateId { get; set; }
     public Guid? TransitionToStatusId { get; set; }
     public Guid? TransitionToCommStatusId { get; set; }
