@@ -135,7 +135,7 @@ public static class CoreStartup
             {
                 c.GetSection("SMS_OPTIONS").Bind(b);
             }
-            c.Bind( b);
+            c.GetSection("SMS_OPTIONS").Bind( b);
         });
         services.AddOptions<SMS_OPTIONS>().Configure<IConfiguration>((a, c) =>
         {
@@ -151,7 +151,7 @@ public static class CoreStartup
             {
                 c.GetSection("SMS_OPTIONS").Bind(b);
             }
-            c.Bind( b);
+            c.GetSection("SMS_OPTIONS").Bind( b);
         });
         services.AddOptions<EMAIL_OPTIONS>().Configure<IConfiguration>((a, c) =>
         {
@@ -174,7 +174,7 @@ public static class CoreStartup
             {
                 config.GetSection("EMAIL_OPTIONS").Bind(b);
             }
-            config.Bind( b);
+            config.GetSection("EMAIL_OPTIONS").Bind( b);
         });
         services.AddSingleton<ISmsService, MessageService>();
         services.AddSingleton<IEmailService, MessageService>();
@@ -233,7 +233,7 @@ public static class CoreStartup
                         return "Bearer";
                     }
                 
-                    return "Cookies";
+                    return IdentityConstants.ApplicationScheme;
                 };
             })
             .AddJwtBearer("Bearer", opt =>
@@ -541,7 +541,7 @@ public static class CoreStartup
     public static ControllerActionEndpointConventionBuilder MapControllersExt(this IEndpointRouteBuilder endpoints, IConfiguration configuration)
     {
         var securityGuard = false;
-        bool.TryParse(configuration["SecurityGuard"], out securityGuard);
+        if(!bool.TryParse(configuration["SecurityGuard"], out securityGuard)) securityGuard = true;
         if(securityGuard) return endpoints.MapControllers();
             
         return endpoints.MapControllers().AllowAnonymous();

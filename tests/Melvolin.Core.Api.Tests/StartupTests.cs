@@ -7,6 +7,8 @@ using System.Text.Json.Nodes;
 using Melvolin.Core.Api.Startup;
 using Melvolin.Core.Domain.Interfaces;
 using Melvolin.Core.Domain.Models.Options;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -55,7 +57,7 @@ public class StartupTests(ExampleHost host) : IClassFixture<ExampleHost>
     [Fact]
     public void Messaging_options_read_flat_keys_or_a_section()
     {
-        var flat = Configured(new() { ["SMS_OPTIONS_API_KEY"] = "sms-key", ["EMAIL_OPTIONS_PORT"] = "587", ["EMAIL_OPTIONS_ENABLE_SSL"] = "false" },
+        var flat = Configured(new() { ["SMS_OPTIONS_API_KEY"] = "sms-key", ["EMAIL_OPTIONS_PORT"] = "587", ["API_KEY"] = "other", ["PORT"] = "25", ["EMAIL_OPTIONS_ENABLE_SSL"] = "false" },
             (s, c) => s.RegisterMessagingServices(c));
         Assert.Equal("sms-key", flat.GetRequiredService<IOptions<SMS_OPTIONS>>().Value.API_KEY);
         Assert.Equal((587, false), (flat.GetRequiredService<IOptions<EMAIL_OPTIONS>>().Value.PORT, flat.GetRequiredService<IOptions<EMAIL_OPTIONS>>().Value.ENABLE_SSL));
@@ -104,5 +106,22 @@ public class SecurityGuardTests(SecuredExampleHost host) : IClassFixture<Secured
         Assert.Equal(HttpStatusCode.Unauthorized, await Get(null));
         Assert.Equal(HttpStatusCode.OK, await Get(Token(host.Services.GetRequiredService<IConfiguration>()["JWT_API_KEY"])));
         Assert.Equal(HttpStatusCode.Unauthorized, await Get(Token("another-signing-key-of-32-bytes-or-more")));
+        await using var scope = host.Services.CreateAsyncScope();
+        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        await context.ChallengeAsync();
+        Assert.Equal(401, context.Response.StatusCode);
     }
+}
+
+public class UnsetGuardExampleHost : ExampleHost
+{
+    protected override Dictionary<string, string> Settings => new(base.Settings) { ["SecurityGuard"] = "" };
+}
+
+[Collection("example")]
+public class UnsetGuardTests(UnsetGuardExampleHost host) : IClassFixture<UnsetGuardExampleHost>
+{
+    [Fact]
+    public async Task Without_a_boolean_setting_the_guard_is_on() =>
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.Client().GetAsync("api/Notes")).StatusCode);
 }

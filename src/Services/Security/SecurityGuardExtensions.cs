@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Authorization;
 namespace Melvolin.Core.Api.Services.Security;
 
 /// <summary>
-/// With the setting "SecurityGuard" true, unauthenticated requests get 401. The flag that
+/// Unless the setting "SecurityGuard" is false, unauthenticated requests get 401. The flag that
 /// UseSecurityGuard reads travels to UseODataGuard in the builder's properties.
 /// Both must come after UseRouting and UseAuthentication.
 /// </summary>
@@ -15,13 +15,13 @@ public static class SecurityGuardExtensions
     private static readonly string[] ODataQueryOptions = ["$filter", "$select", "$expand", "$orderby", "$top", "$skip", "$count"];
 
     /// <summary>
-    /// Reads "SecurityGuard" and records it in app.Properties; when true, answers 401 to an
+    /// Reads "SecurityGuard" (on unless false) and records it in app.Properties; when on, answers 401 to an
     /// unauthenticated request for an endpoint that does not allow anonymous access.
     /// </summary>
     public static IApplicationBuilder UseSecurityGuard(this IApplicationBuilder app)
     {
         var configuration = app.ApplicationServices.GetRequiredService<IConfiguration>();
-        bool.TryParse(configuration[SecurityGuardKey], out var securityGuard);
+        var securityGuard = !bool.TryParse(configuration[SecurityGuardKey], out var flag) || flag;
         app.Properties[SecurityGuardKey] = securityGuard;
         if (securityGuard)
             app.Use(async (context, next) =>
