@@ -24,15 +24,20 @@ public class RequisiteInitializeConsumer : IConsumer<IRequisiteInitialize>
 }
 
 /// <summary>
-/// Initializes the job of an activity and answers which job it started.
+/// Initializes the job of an activity in a started state machine (csm) and answers which job it started.
 /// </summary>
-public class InitializeJobConsumer : IConsumer<IInitializeJob>
+public class InitializeJobConsumer(StateMachineInstances instances) : IConsumer<IInitializeJob>
 {
-    public Task Consume(ConsumeContext<IInitializeJob> context) => context.RespondAsync(new RequestStatus
+    public Task Consume(ConsumeContext<IInitializeJob> context)
     {
-        IsSuccessfullyCompleted = context.Message.ActivityId.HasValue,
-        Message = $"Job {context.Message.Id} of activity {context.Message.ActivityId} initialized for {context.Message.CorrelationId}"
-    });
+        var started = context.Message.ActivityId.HasValue && instances.States.ContainsKey(context.Message.CorrelationId.GetValueOrDefault());
+        return context.RespondAsync(new RequestStatus
+        {
+            IsSuccessfullyCompleted = started,
+            Message = started ? $"Job {context.Message.Id} of activity {context.Message.ActivityId} initialized for {context.Message.CorrelationId}"
+                : $"No state machine {context.Message.CorrelationId} holds activity {context.Message.ActivityId}"
+        });
+    }
 }
 
 public class ContractPublished(StatemStore store) : PublishedConsumer<ContractBase>(store);

@@ -142,6 +142,7 @@ namespace Melvolin.Core.Api.Controllers
                             if (paramWithProposerConsentKey.ProposerId.HasValue)
                             {
                                 Filter += $"{seperator}ProposerId eq {paramWithProposerConsentKey.ProposerId}";
+                                seperator = " and ";
                             }
                         }
                         if (model is MainSubCategoryBaseEntity mscat)
@@ -169,8 +170,8 @@ namespace Melvolin.Core.Api.Controllers
                         var variables = await httpClient.GetFromJsonAsync<List<ActivityVariableCommonDto>>(ep);
                         var requisiteModel = new RequisiteInitializeModel
                         {
-                            ActivityId = aid.Value,
-                            EventId = eid.Value,
+                            ActivityId = aid.GetValueOrDefault(),
+                            EventId = eid.GetValueOrDefault(),
                             CorrelationId = correlationId.Value,
                             TrackingNumber = trackingNumber,
                             ModelType = typeof(TPostModel).AssemblyQualifiedNameWithNoVersion(),
@@ -192,6 +193,7 @@ namespace Melvolin.Core.Api.Controllers
         protected virtual async Task<IMessage> PostData(TPostModel model, bool addJob = false)
         {
             var entity = Mapper.Map<TEntity>(model);
+            IMessage jobStatus = null;
             await this.Repository.InsertAsync(entity);
             if (addJob)
             {
@@ -222,7 +224,7 @@ namespace Melvolin.Core.Api.Controllers
                     initializeJobModel.AddJob = false;
                     var requestClientIJob = Provider.GetService<IRequestClient<IInitializeJob>>();
                     var response = await requestClientIJob.GetResponse<RequestStatus>(initializeJobModel);
-                    return response.Message;
+                    jobStatus = response.Message;
                 }
             }
             await TranslateEntity(entity);
@@ -230,7 +232,7 @@ namespace Melvolin.Core.Api.Controllers
             {
                 await this.ExecuteAction(entity.ToJsonFetch());
             }
-            return new RequestStatus() { IsSuccessfullyCompleted = true, Message = "Record saved" };
+            return jobStatus ?? new RequestStatus() { IsSuccessfullyCompleted = true, Message = "Record saved" };
         }
 
         [HttpPost]
@@ -242,13 +244,14 @@ namespace Melvolin.Core.Api.Controllers
             }
             try
             {
+                IMessage status;
                 if (model is IApprobationBase approbation && approbation.IsRequisite.HasValue && approbation.IsRequisite.Value)
                 {
                     StateMachineStatus isRequisiteResponse = await ProcessIsRequisite(model);
 
                     if (isRequisiteResponse.IsSuccessfullyCompleted)
                     {
-                        await PostData(model, addJob);
+                        status = await PostData(model, addJob);
                     }
                     else
                     {
@@ -257,8 +260,9 @@ namespace Melvolin.Core.Api.Controllers
                 }
                 else
                 {
-                    await PostData(model, addJob);
+                    status = await PostData(model, addJob);
                 }
+                if (!status.IsSuccessfullyCompleted) return BadRequest(status);
                 await PublishJsonStore(model, DBOperationType.Insert);
                 var msg = new MessageStatus { IsSuccessfullyCompleted = true, Message = "Data is saved successfully" };
                 return this.Ok(msg);
@@ -314,9 +318,9 @@ namespace Melvolin.Core.Api.Controllers
             {
                 await Provider.GetService<IBackgroundJobService>().EnqueueJob<ActionProcessingJob>(jobData);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Logger.LogError(ex, "Enqueuing the action job failed");
 
             }
 

@@ -95,18 +95,21 @@ public class EntityApiTests(ExampleHost host) : IClassFixture<ExampleHost>
     }
 
     [Fact]
-    public async Task Post_with_addJob_queues_the_activity_and_asks_for_its_job_and_needs_an_ActivityId()
+    public async Task Post_with_addJob_queues_the_activity_and_asks_for_its_job_and_needs_an_ActivityId_and_the_job()
     {
         var (activity, id) = (Guid.NewGuid(), Guid.NewGuid());
         await Send(Post, "statem/Activity", new[] { new ActivityCommonDto { Id = activity, Name = tag } });
         Assert.Equal("ActivityId is required field", await Answer(HttpStatusCode.BadRequest, Post, "api/Notes?addJob=true", new { Id = id, ConsentKey = key, Name = tag }));
         Assert.Null(await Load(id));
 
-        await Answer(HttpStatusCode.OK, Post, "api/Notes?addJob=true", new { Id = id, ConsentKey = key, Name = tag, ActivityId = activity, CorrelationId = Guid.NewGuid() });
+        var machine = Guid.NewGuid();
+        await Send(Post, "api/Notes/csm", new { correlationId = machine });
+        await Answer(HttpStatusCode.OK, Post, "api/Notes?addJob=true", new { Id = id, ConsentKey = key, Name = tag, ActivityId = activity, CorrelationId = machine });
         var job = Published.Single(m => m.RoutingKey == "30200" && m.Message.GetProperty("data").GetString().Contains(activity.ToString())).Message;
         Assert.Equal((int)MappingType.AddActionToQueue, job.GetProperty("mappingType").GetInt32());
         Assert.Contains($"\"Name\":\"{tag}\"", job.GetProperty("data").GetString());
         Assert.NotNull(await Load(id));
+        Assert.Contains("\"isSuccessfullyCompleted\":false", await Answer(HttpStatusCode.BadRequest, Post, "api/Notes?addJob=true", new { Id = Guid.NewGuid(), ConsentKey = key, ActivityId = activity, CorrelationId = Guid.NewGuid() }));
     }
 
     [Fact]
