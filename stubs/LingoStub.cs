@@ -24,6 +24,7 @@ public class LingoTranslation
     public string TranslationText { get; set; }
     public Guid? LingoIsoCodeId { get; set; }
     public string LanguageCode { get; set; }
+    public ICollection<LingoTranslationConsent> LingoTranslationConsents { get; set; } = [];
 }
 
 /// <summary>
@@ -88,7 +89,8 @@ public class LingoTranslationConsumer(LingoStore store) : IConsumer<LingoTransla
             InputText = message.InputText,
             TranslationText = message.TranslationText,
             LingoIsoCodeId = message.LingoIsoCodeId,
-            LanguageCode = message.LanguageCode
+            LanguageCode = message.LanguageCode,
+            LingoTranslationConsents = message.LingoTranslationConsents
         });
         return context.RespondAsync(new LingoTranslationConsumerResponse { IsSuccessfullyCompleted = true, LingoKey = stored.LingoKey });
     }

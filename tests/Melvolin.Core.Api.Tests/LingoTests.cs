@@ -97,7 +97,7 @@ public class LingoTests(ServiceFixture fixture)
         known = await Load(known.Id);
         Assert.Equal((hello, hello), (known.NameLingoKey, known.TitleLingoKey));
         var created = Store.Translations.Single(t => t.InputText == "Bonjour le monde");
-        Assert.Equal(("Hello world", fr.Id), (created.TranslationText, created.LingoIsoCodeId));
+        Assert.Equal(("Hello world", fr.Id, created.Id), (created.TranslationText, created.LingoIsoCodeId, created.LingoTranslationConsents.Single().LingoTranslationId));
         unknown = await Load(unknown.Id);
         Assert.Equal((created.LingoKey, hello), (unknown.NameLingoKey, unknown.TitleLingoKey));
     }

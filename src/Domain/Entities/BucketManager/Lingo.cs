@@ -33,7 +33,7 @@ public class LingoTranslationCommon
 }
 
 /// <summary>
-/// Links a translation to the record (by its consent key and id) that asked for it.
+/// Links a translation (by its id) to the consent key of the record that asked for it.
 /// </summary>
 public class LingoTranslationConsent
 {

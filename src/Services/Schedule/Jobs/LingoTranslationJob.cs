@@ -181,15 +181,15 @@ public class LingoTranslationJob(IServiceScopeFactory scopeFactory) : IJob
             if (lingoTranslation == default)
             {
                 // The new translation's language is the detected one, with both original and
-                // translated text, and the consent links the entity's consent key to the entity
-                // id.
+                // translated text, and the consent links the entity's consent key to the new
+                // translation's id.
                 var lingoTranslationCommon = await CreateLingoTranslation(code);
                 lingoTranslationCommon.InputText = inputText;
                 lingoTranslationCommon.TranslationText = newTranslationText;
                 lingoTranslationCommon.LingoTranslationConsents.Add(new LingoTranslationConsent
                 {
                     EntityConsentKey = obj.ConsentKey,
-                    LingoTranslationId = obj.Id,
+                    LingoTranslationId = lingoTranslationCommon.Id,
                 });
                 // Send the LingoTranslationCommon object as request and wait for the consumer to respond.
                 var response = await _requestClient.GetResponse<Component.Models.BucketManager.LingoTranslationConsumerResponse>(lingoTranslationCommon);
