@@ -6,12 +6,12 @@ namespace Melvolin.Core.Api.Services
     {
         /// <summary>
         /// Produces e.g. " SUM("Amount") " for function SUM and property Amount. The property name
-        /// is quoted as an identifier, so its case must match the column.
+        /// is quoted as an identifier (a double quote in it doubled), so its case must match the column.
         /// </summary>
         public static string ToAggregatedMethod(this PropertyModel property, string aggregatedFunction)
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append($@" {aggregatedFunction}(""{property.Name}"") ");
+            sb.Append($@" {aggregatedFunction}(""{property.Name.Replace("\"", "\"\"")}"") ");
             return sb.ToString();
         }
     }

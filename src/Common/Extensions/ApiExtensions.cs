@@ -9,13 +9,13 @@ namespace Melvolin.Core.Common.Extensions;
 public static class ApiExtensions
 {
     /// <summary>
-    /// " where "A" = @A and "B" = @B" for the filters' columns, or an empty text for none; the
-    /// values travel as parameters (ToDynamicParameters).
+    /// " where "A" = @A and "B" = @B" for the filters' columns (a double quote in a name doubled), or an
+    /// empty text for none; the values travel as parameters (ToDynamicParameters).
     /// </summary>
     public static string ToWhereClause(this List<FilterColumn> filters)
     {
         if (filters == null || filters.Count == 0) return string.Empty;
-        return " where " + string.Join(" and ", filters.Select(f => $@"""{f.Name}"" = @{f.Name}"));
+        return " where " + string.Join(" and ", filters.Select(f => $@"""{f.Name.Replace("\"", "\"\"")}"" = @{f.Name}"));
     }
 
     /// <summary>
