@@ -121,60 +121,57 @@ public static class CoreStartup
     public static IServiceCollection RegisterMessagingServices(this 
         IServiceCollection services, IConfiguration config)
     {
-        services.AddOptions<SMS_OPTIONS>().Configure<IConfiguration>((a, c) =>
+        services.AddOptions<SMS_OPTIONS>().Configure<IConfiguration>((options, configuration) =>
         {
-            var b = a;
-            if (!c.GetSection("SMS_OPTIONS").Exists())
+            if (!configuration.GetSection("SMS_OPTIONS").Exists())
             {
-                var k = "SMS_OPTIONS";
-                b.FROM_PHONE_NUMBER = c[k + "_FROM_PHONE_NUMBER"];
-                b.API_SECRET = c[k + "_API_SECRET"];
-                b.API_KEY = c[k + "_API_KEY"];
+                var prefix = "SMS_OPTIONS";
+                options.FROM_PHONE_NUMBER = configuration[prefix + "_FROM_PHONE_NUMBER"];
+                options.API_SECRET = configuration[prefix + "_API_SECRET"];
+                options.API_KEY = configuration[prefix + "_API_KEY"];
             }
             else
             {
-                c.GetSection("SMS_OPTIONS").Bind(b);
+                configuration.GetSection("SMS_OPTIONS").Bind(options);
             }
-            c.GetSection("SMS_OPTIONS").Bind( b);
+            configuration.GetSection("SMS_OPTIONS").Bind( options);
         });
-        services.AddOptions<SMS_OPTIONS>().Configure<IConfiguration>((a, c) =>
+        services.AddOptions<SMS_OPTIONS>().Configure<IConfiguration>((options, configuration) =>
         {
-            var b = a;
-            if (!c.GetSection("SMS_OPTIONS").Exists())
+            if (!configuration.GetSection("SMS_OPTIONS").Exists())
             {
-                var k = "SMS_OPTIONS";
-                b.FROM_PHONE_NUMBER = c[k + "_FROM_PHONE_NUMBER"];
-                b.API_SECRET = c[k + "_API_SECRET"];
-                b.API_KEY = c[k + "_API_KEY"];
+                var prefix = "SMS_OPTIONS";
+                options.FROM_PHONE_NUMBER = configuration[prefix + "_FROM_PHONE_NUMBER"];
+                options.API_SECRET = configuration[prefix + "_API_SECRET"];
+                options.API_KEY = configuration[prefix + "_API_KEY"];
             }
             else
             {
-                c.GetSection("SMS_OPTIONS").Bind(b);
+                configuration.GetSection("SMS_OPTIONS").Bind(options);
             }
-            c.GetSection("SMS_OPTIONS").Bind( b);
+            configuration.GetSection("SMS_OPTIONS").Bind( options);
         });
-        services.AddOptions<EMAIL_OPTIONS>().Configure<IConfiguration>((a, c) =>
+        services.AddOptions<EMAIL_OPTIONS>().Configure<IConfiguration>((options, _) =>
         {
-            var b = a;
             if (!config.GetSection("EMAIL_OPTIONS").Exists())
             {
-                var k = "EMAIL_OPTIONS";
-                b.FROM_EMAIL = config[k + "_FROM_EMAIL"];
-                b.PORT = config[k + "_PORT"] == null? 465: int.Parse(config[k  + "_PORT"]);
-                b.SERVER = config[k + "_SERVER"];
-                b.PASSWORD = config[k + "_PASSWORD"];
-                b.API_KEY= config[k + "_API_KEY"];
-                b.API_SECRET = config[k + "_API_SECRET"];
-                b.ENABLE_SSL = config[k + "_ENABLE_SSL"] == null ? true: bool.Parse(config[k  + "_ENABLE_SSL"]);
-                b.FROM_DISPLAY_NAME = config[k + "_FROM_DISPLAY_NAME"];
-                b.USER_ID= config[k + "_USER_ID"];
+                var prefix = "EMAIL_OPTIONS";
+                options.FROM_EMAIL = config[prefix + "_FROM_EMAIL"];
+                options.PORT = config[prefix + "_PORT"] == null? 465: int.Parse(config[prefix  + "_PORT"]);
+                options.SERVER = config[prefix + "_SERVER"];
+                options.PASSWORD = config[prefix + "_PASSWORD"];
+                options.API_KEY= config[prefix + "_API_KEY"];
+                options.API_SECRET = config[prefix + "_API_SECRET"];
+                options.ENABLE_SSL = config[prefix + "_ENABLE_SSL"] == null ? true: bool.Parse(config[prefix  + "_ENABLE_SSL"]);
+                options.FROM_DISPLAY_NAME = config[prefix + "_FROM_DISPLAY_NAME"];
+                options.USER_ID= config[prefix + "_USER_ID"];
 
             }
             else
             {
-                config.GetSection("EMAIL_OPTIONS").Bind(b);
+                config.GetSection("EMAIL_OPTIONS").Bind(options);
             }
-            config.GetSection("EMAIL_OPTIONS").Bind( b);
+            config.GetSection("EMAIL_OPTIONS").Bind( options);
         });
         services.AddSingleton<ISmsService, MessageService>();
         services.AddSingleton<IEmailService, MessageService>();
@@ -285,7 +282,7 @@ public static class CoreStartup
             {
                 o.Cookie.Name = IdentityConstants.TwoFactorUserIdScheme;
                 o.ExpireTimeSpan = TimeSpan.FromMinutes(5);
-            });;
+            });
         
            
         services.ConfigureApplicationCookie(options =>
