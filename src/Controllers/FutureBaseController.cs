@@ -133,11 +133,11 @@ namespace Melvolin.Core.Api.Controllers
                 if (model.ExecutionType == ModelExecutionType.Entity)
                 {
           
-                    var object1 = Type.GetType(model.EntityType);
-                    var object2 = Type.GetType(model.ModelType);
-                    var m = model.ModelData.Deserialize(object2, true);
-                    var deObject = Mapper.Map(m, object2, object1);
-                    if (deObject == null) throw new Exception($"Mapping from {object2.FullName} to {object1.FullName} is failed. Check that the types are property mapped in IMapper profile");
+                    var entityType = Type.GetType(model.EntityType);
+                    var modelType = Type.GetType(model.ModelType);
+                    var m = model.ModelData.Deserialize(modelType, true);
+                    var deObject = Mapper.Map(m, modelType, entityType);
+                    if (deObject == null) throw new Exception($"Mapping from {modelType.FullName} to {entityType.FullName} is failed. Check that the types are property mapped in IMapper profile");
 
                     if (model.IsRequisite != true)
                     {
@@ -328,14 +328,14 @@ namespace Melvolin.Core.Api.Controllers
 
         private bool AddIgnoreAnyFilter(RegionalModelBase model, JsonStore jsonEntity, StatusMapperCommonDto first, RequestFrom requestFrom)
         {
-            var g = typeof(Guid).FullName!;
-            jsonEntity.Filter.Add(new FilterColumn(nameof(RegionalModelBase.TrackingNumber), model.TrackingNumber.ToString(), g, RelationalOperator.Equal, LogicalOperator.And));
+            var guidType = typeof(Guid).FullName!;
+            jsonEntity.Filter.Add(new FilterColumn(nameof(RegionalModelBase.TrackingNumber), model.TrackingNumber.ToString(), guidType, RelationalOperator.Equal, LogicalOperator.And));
             bool validateFromTransition = false;
             if (requestFrom == RequestFrom.State)
             {
                 if ((StateCode)first.State.StateCode != StateCode.Observe)
                 {
-                    jsonEntity.Filter.Add(new FilterColumn(nameof(StateModel.CurrentStateId), first.CurrentStateId.ToString(), g, RelationalOperator.Equal, LogicalOperator.And));
+                    jsonEntity.Filter.Add(new FilterColumn(nameof(StateModel.CurrentStateId), first.CurrentStateId.ToString(), guidType, RelationalOperator.Equal, LogicalOperator.And));
                 }
                 validateFromTransition = first.TransitionToState.StateCode == (int)StateCode.Pendancy;
 
@@ -343,25 +343,25 @@ namespace Melvolin.Core.Api.Controllers
             else if (requestFrom == RequestFrom.Status)
             {
 
-                if ((StateCode)_statusCode(first.CurrentStatus) != StateCode.Observe)
+                if (_statusCode(first.CurrentStatus) != StateCode.Observe)
                 {
-                    jsonEntity.Filter.Add(new FilterColumn(nameof(StatusModel.CurrentStatusId), first.CurrentStatusId.ToString(), g, RelationalOperator.Equal, LogicalOperator.And));
+                    jsonEntity.Filter.Add(new FilterColumn(nameof(StatusModel.CurrentStatusId), first.CurrentStatusId.ToString(), guidType, RelationalOperator.Equal, LogicalOperator.And));
                 }
                 validateFromTransition = _statusCode(first.TransitionToStatus) == StateCode.Pendancy;
             }
             else if (requestFrom == RequestFrom.CommStatus)
             {
-                if ((StateCode)_commStatusCode(first.CurrentCommStatus) != StateCode.Observe)
+                if (_commStatusCode(first.CurrentCommStatus) != StateCode.Observe)
                 {
-                    jsonEntity.Filter.Add(new FilterColumn(nameof(CommStatusModel.CurrentCommStatusId), first.CurrentCommStatusId.ToString(), g, RelationalOperator.Equal, LogicalOperator.And));
+                    jsonEntity.Filter.Add(new FilterColumn(nameof(CommStatusModel.CurrentCommStatusId), first.CurrentCommStatusId.ToString(), guidType, RelationalOperator.Equal, LogicalOperator.And));
                 }
                 validateFromTransition = _commStatusCode(first.TransitionToCommStatus) == StateCode.Pendancy;
             }
             return validateFromTransition;
         }
 
-        private Func<CommStatusCommonShortDto, StateCode> _commStatusCode = k => (StateCode)((int)(k.CommStatusCode.ToString()[..2]).ConvertToInt());
-        private Func<StatusCommonShortDto, StateCode> _statusCode = k => (StateCode)((int)(k.StatusCode.ToString()[..2]).ConvertToInt());
+        private Func<CommStatusCommonShortDto, StateCode> _commStatusCode = k => (StateCode)k.CommStatusCode.ToString()[..2].ConvertToInt();
+        private Func<StatusCommonShortDto, StateCode> _statusCode = k => (StateCode)k.StatusCode.ToString()[..2].ConvertToInt();
 
 
         private void CalculateCp(ICriticalPath cp, double serviceHours)
@@ -490,7 +490,7 @@ namespace Melvolin.Core.Api.Controllers
             var rsd=await client.GetFromJsonAsync<List<RoutingSlipDetailCommonDto>>(url);
             rsd!.Select(s => new Node(s)).ToList();
             List<ChainDag> lsDag=new(2);
-            ChainDag cp = new()
+            ChainDag itineraryDag = new()
             {
                 Id = k => k.Id,
                 ParentEntityId = k => ((RoutingSlipDetailCommonDto)k).ParentItineraryId,
@@ -533,10 +533,10 @@ namespace Melvolin.Core.Api.Controllers
                     return node;
                 }
             };
-            lsDag.Add(cp);
+            lsDag.Add(itineraryDag);
             if (addActivitNodes)
             {
-                ChainDag add = new()
+                ChainDag activityDag = new()
                 {
                     Id = k => k.Id,
                     ParentEntityId = k => ((ItineraryActivityCommonDto)k).ParentActivityId,
@@ -579,7 +579,7 @@ namespace Melvolin.Core.Api.Controllers
                         return node;
                     }
                 };
-                lsDag.Add(add);
+                lsDag.Add(activityDag);
             }
             finder!.CalculateDuration = k =>
             {
