@@ -34,9 +34,9 @@ namespace Melvolin.Core.Api.Services.Clients.MelvolinClients
                 // request scope.
                 await using(var scope = _serviceProvider.CreateAsyncScope())
                 {
-                    var _dbContext = scope.ServiceProvider.GetService<Melvolin.Core.Business.DataAccess.BaseDbContext>();
+                    var dbContext = scope.ServiceProvider.GetService<Melvolin.Core.Business.DataAccess.BaseDbContext>();
 
-                    projectInformation = await _dbContext.MelvolinProjectInformation.FirstOrDefaultAsync(f => f.Name == projectName);
+                    projectInformation = await dbContext.MelvolinProjectInformation.FirstOrDefaultAsync(f => f.Name == projectName);
 
                     if(projectInformation == null)
                     {

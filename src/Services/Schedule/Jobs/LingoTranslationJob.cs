@@ -60,13 +60,13 @@ public class LingoTranslationJob(IServiceScopeFactory scopeFactory) : IJob
         string jsonObject = context.JobDetail.JobDataMap.GetString("Entity").ThrowIfNullOrEmpty("Entity");
         // All three map entries are required; a missing or empty one throws before any work is
         // done.
-        string entity = context.JobDetail.JobDataMap.GetString("EntityType").ThrowIfNullOrEmpty("EntityType");
+        string entityTypeName = context.JobDetail.JobDataMap.GetString("EntityType").ThrowIfNullOrEmpty("EntityType");
         string project = context.JobDetail.JobDataMap.GetString("Project").ThrowIfNullOrEmpty("Project");
 
         // Deserialize the input to an object.
         var obj = jsonObject.Deserialize<MainBaseEntityModel>(throwException: true);
         // Get the entity type.
-        var entityType = Type.GetType(entity.ThrowIfNullOrEmpty("type"));
+        var entityType = Type.GetType(entityTypeName.ThrowIfNullOrEmpty("type"));
         // An empty id ends the run without error, so the trigger is not retried.
         if (obj.Id == Guid.Empty)
         {
